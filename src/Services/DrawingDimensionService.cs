@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using SheetMetalDxfExporter.Helpers;
 using SheetMetalDxfExporter.Models;
 using SolidWorks.Interop.sldworks;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using SheetMetalDxfExporter.Bootstrap;
 using SheetMetalDxfExporter.Models;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;

@@ -8,7 +8,6 @@ using System.Management;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Windows.Forms;
 using Microsoft.CSharp;
 using SheetMetalDxfExporter.Models;
 using SolidWorks.Interop.sldworks;

@@ -319,20 +319,20 @@ namespace SheetMetalDxfExporter.Services
             string paper = ResolvePaperName(options);
             if (string.Equals(paper, "A1", StringComparison.OrdinalIgnoreCase))
             {
-                return (int)swDwgPapersSizes_e.swDwgPaperA1size;
+                return (int)swDwgPaperSizes_e.swDwgPaperA1size;
             }
             if (string.Equals(paper, "A4", StringComparison.OrdinalIgnoreCase))
             {
-                return (int)swDwgPapersSizes_e.swDwgPaperA4size;
+                return (int)swDwgPaperSizes_e.swDwgPaperA4size;
             }
             if (string.Equals(paper, "A2", StringComparison.OrdinalIgnoreCase))
             {
-                return (int)swDwgPapersSizes_e.swDwgPaperA2size;
+                return (int)swDwgPaperSizes_e.swDwgPaperA2size;
             }
 
             // Any paper name other than A1, A2 or A4 maps to the A3 size, matching the "A3"
             // default of ResolvePaperName.
-            return (int)swDwgPapersSizes_e.swDwgPaperA3size;
+            return (int)swDwgPaperSizes_e.swDwgPaperA3size;
         }
 
         private static string ResolvePaperName(DrawingExportOptions options)
