@@ -36,7 +36,7 @@ namespace SolidWorks.Interop.swconst
 
     public enum swComponentSuppressionState_e
     {
-        swComponentResolved = 2,
+        swComponentResolved = 1,
     }
 
     public enum swSuppressionError_e
@@ -46,7 +46,7 @@ namespace SolidWorks.Interop.swconst
 
     public enum swStandardViews_e
     {
-        swIsometricView = 7,
+        swIsometricView = 1,
     }
 
     public enum swSaveAsVersion_e
