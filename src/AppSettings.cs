@@ -38,6 +38,19 @@ namespace SheetMetalDxfExporter
         [DataMember] public string DrawingTemplatePath { get; set; }
         [DataMember] public string ReportOrientation { get; set; }
 
+        // The task pane's own choices. An output flag never saved (null) keeps ReportOptions' default.
+        [DataMember] public string OutputRoot { get; set; }
+        [DataMember] public string JobNotes { get; set; }
+        [DataMember] public string LogoPath { get; set; }
+        [DataMember] public string FileNameTemplate { get; set; }
+        [DataMember] public bool? GenerateImages { get; set; }
+        [DataMember] public bool? GenerateExcel { get; set; }
+        [DataMember] public bool? GeneratePdf { get; set; }
+        [DataMember] public bool? GenerateCsv { get; set; }
+        [DataMember] public bool? GenerateZip { get; set; }
+        [DataMember] public bool? GenerateDrw { get; set; }
+        [DataMember] public bool OpenAfterExport { get; set; }
+
         [DataMember] public string TitleBlockCompanyName { get; set; }
         [DataMember] public string TitleBlockDrawingTitle { get; set; }
         [DataMember] public string TitleBlockDrawingNumber { get; set; }
