@@ -19,10 +19,10 @@ namespace SheetMetalDxfExporter.Licensing
     /// </summary>
     public static class LicenseManager
     {
-        public const int TrialDays = 14;
+        internal const int TrialDays = 14;
 
         /// <summary>Points activation at another server (e.g. the local stand-in).</summary>
-        public const string ActivationUrlVariable = "FLAT2DXF_ACTIVATION_URL";
+        internal const string ActivationUrlVariable = "FLAT2DXF_ACTIVATION_URL";
 
         private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
         private static LicenseStatus _status;
