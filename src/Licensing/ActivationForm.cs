@@ -517,7 +517,7 @@ namespace SheetMetalDxfExporter.Licensing
                 }
                 else
                 {
-                    MessageBox.Show(msg ?? "Invalid license.", LocalizationManager.T("ActivationFailed"),
+                    MessageBox.Show(msg ?? "Invalid license.", LocalizationManager.T("ActivationFailed", msg ?? "Invalid license."),
                         MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
             };
