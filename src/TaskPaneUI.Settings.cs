@@ -63,7 +63,10 @@ namespace SheetMetalDxfExporter
 
         private void ShowLicenseStatus()
         {
-            _licence.Text = LocalizationManager.T(LicenseManager.IsActive() ? "LicenseValid" : "LicenseInvalid", "-");
+            LicenseStatus status = LicenseManager.Status;
+            _licence.Text = status == LicenseStatus.Valid ? LocalizationManager.T("LicenseValid", LicenseManager.ExpiresAt?.ToLocalTime().ToShortDateString())
+                : status == LicenseStatus.Trial ? LocalizationManager.T("LicenseTrial", LicenseManager.DaysLeft)
+                : LocalizationManager.T(status == LicenseStatus.Expired ? "LicenseExpired" : "LicenseInvalid");
         }
 
         private void Activate(object sender, EventArgs e)
