@@ -114,7 +114,8 @@ namespace SheetMetalDxfExporter
                 if (_taskpaneView != null)
                 {
                     _taskpaneView.DeleteView();
-                    Marshal.ReleaseComObject(_taskpaneView);
+                    if (Marshal.IsComObject(_taskpaneView))
+                        Marshal.ReleaseComObject(_taskpaneView);
                     _taskpaneView = null;
                 }
                 _taskpaneHost?.Dispose();
@@ -122,7 +123,8 @@ namespace SheetMetalDxfExporter
 
                 if (_swApp != null)
                 {
-                    Marshal.ReleaseComObject(_swApp);
+                    if (Marshal.IsComObject(_swApp))
+                        Marshal.ReleaseComObject(_swApp);
                     _swApp = null;
                 }
                 // Two collect-and-wait passes are needed because finalizers run in the first pass
