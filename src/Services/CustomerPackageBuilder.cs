@@ -186,7 +186,7 @@ namespace SheetMetalDxfExporter.Services
             });
         }
 
-        private static string GetAvailableFilePath(string path)
+        internal static string GetAvailableFilePath(string path)
         {
             if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
             {
@@ -311,13 +311,13 @@ namespace SheetMetalDxfExporter.Services
             return path;
         }
 
-        private static void JsonLine(StringBuilder sb, string name, string value, bool comma)
+        internal static void JsonLine(StringBuilder sb, string name, string value, bool comma)
         {
             sb.Append("  ").Append(Json(name)).Append(": ").Append(Json(value));
             sb.AppendLine(comma ? "," : string.Empty);
         }
 
-        private static string Json(string value)
+        internal static string Json(string value)
         {
             if (value == null)
             {

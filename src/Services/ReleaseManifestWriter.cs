@@ -1,9 +1,15 @@
-using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization.Json;
+using System.Text;
 using SheetMetalDxfExporter.Models;
 
 namespace SheetMetalDxfExporter.Services
 {
+    /// <summary>
+    /// Writes the release manifest of one part: what was released, from which source, with which
+    /// files and under which standard profile.
+    /// </summary>
     public static class ReleaseManifestWriter
     {
         public sealed class Input
@@ -30,6 +36,25 @@ namespace SheetMetalDxfExporter.Services
             public SheetMetalStandardProfile Profile { get; set; }
         }
 
-        public static string Write(Input input, string reportsFolder, string fileBaseName) { throw new NotImplementedException("SKELETON"); }
+        /// <summary>
+        /// Writes &lt;reportsFolder&gt;\&lt;fileBaseName&gt;_MANIFEST.json as indented JSON, UTF-8 with a byte
+        /// order mark like the profile file, and returns its path. An existing manifest is
+        /// replaced.
+        /// </summary>
+        public static string Write(Input input, string reportsFolder, string fileBaseName)
+        {
+            Directory.CreateDirectory(reportsFolder);
+            string path = Path.Combine(reportsFolder, fileBaseName + "_MANIFEST.json");
+            using (FileStream stream = File.Create(path))
+            {
+                byte[] bom = Encoding.UTF8.GetPreamble();
+                stream.Write(bom, 0, bom.Length);
+                using (var writer = JsonReaderWriterFactory.CreateJsonWriter(stream, Encoding.UTF8, false, true))
+                {
+                    new DataContractJsonSerializer(typeof(Input)).WriteObject(writer, input);
+                }
+            }
+            return path;
+        }
     }
 }
