@@ -76,7 +76,8 @@ namespace SheetMetalDxfExporter.Services
                 if (!dropped.Contains(i)) copy.Append(lines[i]).Append("\r\n");
             }
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(targetDxf)));
-            File.WriteAllText(targetDxf, copy.ToString(), Encoding.Default);
+            // Bytes of the same code page the source was read in, with no byte order mark.
+            File.WriteAllBytes(targetDxf, Encoding.Default.GetBytes(copy.ToString()));
             return true;
         }
 
