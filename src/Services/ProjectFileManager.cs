@@ -296,6 +296,7 @@ namespace SheetMetalDxfExporter.Services
         /// </summary>
         private static string CleanName(string value, ProjectFileSettings settings)
         {
+            // SourceFileStem trims, replaces invalid characters and falls back to "Unknown".
             string name = ReportOptions.SourceFileStem(new SheetMetalPartInfo { PartName = value });
             if (settings.SanitizeTurkishCharacters) name = WorkPackageBuilder.Ascii(name, int.MaxValue);
             if (settings.ReplaceSpacesWithUnderscore) name = name.Replace(' ', '_');

@@ -23,7 +23,7 @@ namespace Flat2Dxf.Tests
             return path;
         }
 
-        private static string TempFolder()
+        internal static string TempFolder()
         {
             string f = Path.Combine(Path.GetTempPath(), "f2d-" + Path.GetRandomFileName());
             Directory.CreateDirectory(f);

@@ -17,13 +17,6 @@ namespace Flat2Dxf.Tests
             SourceBaseName = "Kapak Sacı", PartName = "P1", Thickness = "2mm", CustomerName = customer, ProjectName = "Hat 2", Revision = "B"
         };
 
-        private static string TempFolder()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "f2d-" + Path.GetRandomFileName());
-            Directory.CreateDirectory(folder);
-            return folder;
-        }
-
         [Fact]
         public void FileNamesFollowTheNamingSettings()
         {
@@ -60,7 +53,7 @@ namespace Flat2Dxf.Tests
         [Fact]
         public void ConflictsNeverLoseTheExistingFile()
         {
-            string folder = TempFolder();
+            string folder = DxfRulesTests.TempFolder();
             var map = new ProjectFolderMap { Archive = Path.Combine(folder, "Archive") };
             string path = Path.Combine(folder, "p.dxf");
             File.WriteAllText(path, "old");
@@ -94,7 +87,7 @@ namespace Flat2Dxf.Tests
         [Fact]
         public void JoinerClosesALineAndArcLoopInACopyOnly()
         {
-            string folder = TempFolder();
+            string folder = DxfRulesTests.TempFolder();
             // Outline with a rounded corner, one edge drawn backwards; a bend line and a stray line stay.
             string source = DxfRulesTests.WriteDxf(folder, "p.dxf",
                 ("CUT", 0, 0, 90, 0), ("CUT", 100, 10, 100, 50), ("CUT", 0, 50, 100, 50), ("CUT", 0, 50, 0, 0),
