@@ -71,7 +71,7 @@ namespace SheetMetalDxfExporter
                 if (File.Exists(FilePath))
                 {
                     var serializer = new DataContractJsonSerializer(typeof(AppSettings));
-                    using (FileStream stream = File.OpenRead(FilePath))
+                    using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(File.ReadAllText(FilePath))))
                     {
                         AppSettings loaded = serializer.ReadObject(stream) as AppSettings;
                         if (loaded != null) return loaded;

@@ -2,7 +2,12 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
 using SheetMetalDxfExporter;
+using SolidWorks.Interop.swconst;
+using SolidWorksStandIn;
 using Xunit;
 using Shape = SheetMetalDxfExporter.DxfBendNotchProcessor.NotchShape;
 
@@ -14,11 +19,6 @@ namespace Flat2Dxf.Tests
         {
             ("CUT", 0, 0, 100, 0), ("CUT", 100, 0, 100, 50), ("CUT", 100, 50, 0, 50), ("CUT", 0, 50, 0, 0)
         };
-
-        private static string TempFolder()
-        {
-            return Path.Combine(Path.GetTempPath(), "f2d-" + Path.GetRandomFileName());
-        }
 
         /// <summary>The entities on the NOTCH layer, as "LINE x1,y1 x2,y2" or "ARC cx,cy r a1-a2", sorted.</summary>
         private static string[] NotchEntities(string dxf)
@@ -41,6 +41,45 @@ namespace Flat2Dxf.Tests
             return found.ToArray();
         }
 
+        [Fact]
+        public void NotchedExportOfTheSampleAssemblyNotchesEveryBendLineEndAndFallsBackWithoutBends()
+        {
+            // The user picks 3 x 1.5 mm rectangles in the notch dialog; Apply saves them.
+            using (var form = new NotchSettingsWinFormsDesignForm())
+            {
+                T Control<T>(string name) => (T)typeof(NotchSettingsWinFormsDesignForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+                form.Shown += delegate
+                {
+                    Control<Button>("rectangleButton").PerformClick();
+                    Control<TrackBar>("widthTrackBar").Value = 30;
+                    Control<TrackBar>("depthTrackBar").Value = 15;
+                    Control<Button>("applyButton").PerformClick();
+                };
+                Assert.Equal(DialogResult.OK, form.ShowDialog());
+            }
+
+            // The export reads them back as the task pane does.
+            AppSettings settings = AppSettings.Load();
+            var app = new StandInApp();
+            int errors = 0, warnings = 0;
+            string assembly = Path.GetFullPath(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "samples", "frame.SLDASM"));
+            app.OpenDoc6(assembly, (int)swDocumentTypes_e.swDocASSEMBLY, (int)swOpenDocOptions_e.swOpenDocOptions_Silent, "", ref errors, ref warnings);
+            var options = new ReportOptions { DxfOutputMode = settings.DxfOutputMode, GenerateImages = false, GenerateZip = false, GenerateDrw = false };
+            string job = DxfRulesTests.TempFolder();
+
+            var result = new ExportManager(app, settings.BendNotchWidthMm, settings.BendNotchDepthMm, settings.BendNotchShape, options).ExportAsync(job, null, CancellationToken.None);
+
+            Assert.Equal(0, result.FailureCount);
+            var notchLines = Directory.GetFiles(job, "*.dxf", SearchOption.AllDirectories)
+                .Where(f => !f.Contains("_preview"))
+                .ToDictionary(f => Path.GetFileName(f), f => DxfQualityInspector.Inspect(f).Report.NotchEntityCount);
+            // Three lines a notch: the bracket's one bend line ends on the outline twice, the channel's two four times.
+            Assert.Equal(6, notchLines.Single(p => p.Key.Contains("side-bracket")).Value);
+            Assert.Equal(12, notchLines.Single(p => p.Key.Contains("channel")).Value);
+            Assert.Equal(0, notchLines.Single(p => p.Key.Contains("cover-plate")).Value);
+            Assert.Contains("DXF notch fallback to SolidWorks default: part=cover-plate", File.ReadAllText(Logger.LogPath));
+        }
+
         [Theory]
         [InlineData(Shape.Triangle, "LINE 28,0 30,1.5|LINE 30,1.5 32,0|LINE 32,50 30,48.5|LINE 30,48.5 28,50")]
         [InlineData(Shape.Line, "LINE 30,0 30,1.5|LINE 30,50 30,48.5")]
@@ -48,7 +87,7 @@ namespace Flat2Dxf.Tests
         [InlineData(Shape.Rectangle, "LINE 28,0 28,1.5|LINE 28,1.5 32,1.5|LINE 32,1.5 32,0|LINE 32,50 32,48.5|LINE 32,48.5 28,48.5|LINE 28,48.5 28,50")]
         public void EachShapeCutsItsNotchIntoTheSheetAtBothEndsOfABendLine(Shape shape, string expected)
         {
-            string folder = TempFolder();
+            string folder = DxfRulesTests.TempFolder();
             string clean = DxfRulesTests.WriteDxf(folder, "clean.dxf", Outline);
             string reference = DxfRulesTests.WriteDxf(folder, "bend.dxf", Outline.Concat(new[] { ("BEND_UP", 30.0, 0.0, 30.0, 50.0) }).ToArray());
             string before = File.ReadAllText(clean);
@@ -70,7 +109,7 @@ namespace Flat2Dxf.Tests
         [Fact]
         public void OnlyBendLineEndsOnTheEdgeGetANotchAndNoBendLinesGiveNone()
         {
-            string folder = TempFolder();
+            string folder = DxfRulesTests.TempFolder();
             string clean = DxfRulesTests.WriteDxf(folder, "clean.dxf", Outline);
             string shortBend = DxfRulesTests.WriteDxf(folder, "short.dxf", Outline.Concat(new[] { ("BEND_DOWN", 60.0, 0.0, 60.0, 45.0) }).ToArray());
 
