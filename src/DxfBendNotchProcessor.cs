@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using SheetMetalDxfExporter.Models;
+using SheetMetalDxfExporter.Services;
 
 namespace SheetMetalDxfExporter
 {
@@ -30,182 +31,68 @@ namespace SheetMetalDxfExporter
         // Latin-1 maps every byte to one char and back, so the file is rewritten byte for byte.
         private static readonly Encoding ByteText = Encoding.GetEncoding(28591);
 
-        private sealed class Entity
-        {
-            public string Type;
-            public readonly List<KeyValuePair<int, string>> Codes = new List<KeyValuePair<int, string>>();
-
-            public string Text(int code)
-            {
-                foreach (var pair in Codes) if (pair.Key == code) return pair.Value;
-                return string.Empty;
-            }
-
-            public double Number(int code)
-            {
-                double value;
-                return double.TryParse(Text(code), NumberStyles.Float, CultureInfo.InvariantCulture, out value) ? value : 0.0;
-            }
-        }
-
-        /// <summary>A straight edge from A to B, or (IsArc) a counter-clockwise arc about A of radius R from angle Start to End (degrees).</summary>
-        private struct Edge
-        {
-            public bool IsArc;
-            public double Ax, Ay, Bx, By, R, Start, End;
-        }
-
         public static Result ApplyNotchesFromBendReference(string cleanDxfPath, string bendReferenceDxfPath, double widthMm, double depthMm, NotchShape shape)
         {
-            int entitiesEnd;
-            string cleanText = ByteText.GetString(File.ReadAllBytes(cleanDxfPath));
-            List<Entity> outline = ReadEntities(cleanText, out entitiesEnd);
+            List<DxfPreviewEntity> outline = DxfPreviewEntity.Read(cleanDxfPath, out string[] lines, out int entitiesEnd);
             if (entitiesEnd < 0)
             {
                 throw new InvalidDataException("The clean DXF has no ENTITIES section: " + cleanDxfPath);
             }
 
-            int ignored;
-            var bendLines = ReadEntities(ByteText.GetString(File.ReadAllBytes(bendReferenceDxfPath)), out ignored)
-                .FindAll(e => e.Type == "LINE" && IsBendLayer(e.Text(8)));
+            var bendLines = DxfPreviewEntity.Read(bendReferenceDxfPath, out lines, out int ignored).FindAll(e => e.Type == "LINE" && e.IsBend);
             var result = new Result { BendLinesFound = bendLines.Count };
             if (shape == NotchShape.None || bendLines.Count == 0)
             {
                 return result;
             }
 
-            var edges = new List<Edge>();
-            foreach (Entity entity in outline)
+            var edges = new List<DxfPreviewEntity>();
+            foreach (DxfPreviewEntity entity in outline)
             {
-                if (!IsBendLayer(entity.Text(8))) AddEdges(entity, edges);
+                if (entity.IsBend) continue;
+                if (entity.Type == "LINE" || entity.Type == "ARC") edges.Add(entity);
+                else if (entity.Type == "LWPOLYLINE") AddPolylineSegments(entity, edges);
             }
 
             string layer = SheetMetalStandardProfile.LoadOrDefault().NotchLayer;
             if (string.IsNullOrWhiteSpace(layer)) layer = "NOTCH";
-            string newline = cleanText.Contains("\r\n") ? "\r\n" : "\n";
+            string text = ByteText.GetString(File.ReadAllBytes(cleanDxfPath));
+            string newline = text.Contains("\r\n") ? "\r\n" : "\n";
             var notches = new StringBuilder();
-            foreach (Entity bend in bendLines)
+            foreach (DxfPreviewEntity bend in bendLines)
             {
-                double x1 = bend.Number(10), y1 = bend.Number(20), x2 = bend.Number(11), y2 = bend.Number(21);
-                if (AddNotch(notches, edges, x1, y1, x2, y2, widthMm, depthMm, shape, layer, newline)) result.NotchesWritten++;
-                if (AddNotch(notches, edges, x2, y2, x1, y1, widthMm, depthMm, shape, layer, newline)) result.NotchesWritten++;
+                double[] a = bend.Points[0], b = bend.Points[1];
+                if (AddNotch(notches, edges, a[0], a[1], b[0], b[1], widthMm, depthMm, shape, layer, newline)) result.NotchesWritten++;
+                if (AddNotch(notches, edges, b[0], b[1], a[0], a[1], widthMm, depthMm, shape, layer, newline)) result.NotchesWritten++;
             }
 
             if (result.NotchesWritten > 0)
             {
-                File.WriteAllBytes(cleanDxfPath, ByteText.GetBytes(cleanText.Insert(entitiesEnd, notches.ToString())));
+                // The notches go in at the start of the line entitiesEnd, the "0" before the ENTITIES section's ENDSEC.
+                int offset = 0;
+                for (int line = 0; line < entitiesEnd; line++) offset = text.IndexOf('\n', offset) + 1;
+                File.WriteAllBytes(cleanDxfPath, ByteText.GetBytes(text.Insert(offset, notches.ToString())));
             }
             return result;
         }
 
-        /// <summary>Bend layers are told apart as DxfQualityInspector and BendTableService do: by BEND, BUKUM or FOLD anywhere in the name.</summary>
-        private static bool IsBendLayer(string layer)
+        /// <summary>Each segment of a polyline as a LINE, or an ARC running counter-clockwise where it bulges.</summary>
+        private static void AddPolylineSegments(DxfPreviewEntity polyline, List<DxfPreviewEntity> edges)
         {
-            string upper = layer.ToUpperInvariant();
-            return upper.Contains("BEND") || upper.Contains("BUKUM") || upper.Contains("FOLD");
-        }
-
-        /// <summary>
-        /// Reads the entities of the ENTITIES section as code/value pairs. entitiesEnd is the
-        /// offset of the line holding the "0" code before the section's ENDSEC, or -1.
-        /// </summary>
-        private static List<Entity> ReadEntities(string text, out int entitiesEnd)
-        {
-            var lines = new List<string>();
-            var starts = new List<int>();
-            for (int start = 0; start < text.Length;)
+            List<double[]> points = polyline.Points;
+            int segments = polyline.Closed ? points.Count : points.Count - 1;
+            for (int i = 0; i < segments; i++)
             {
-                int end = text.IndexOf('\n', start);
-                if (end < 0) end = text.Length;
-                starts.Add(start);
-                lines.Add(text.Substring(start, end - start).Trim());
-                start = end + 1;
-            }
-
-            var entities = new List<Entity>();
-            entitiesEnd = -1;
-            bool inEntities = false;
-            Entity current = null;
-            for (int i = 0; i + 1 < lines.Count; i += 2)
-            {
-                string code = lines[i];
-                string value = lines[i + 1];
-                int number;
-                if (!inEntities)
+                double[] a = points[i], b = points[(i + 1) % points.Count];
+                if (a[2] == 0.0)
                 {
-                    inEntities = code == "2" && string.Equals(value, "ENTITIES", StringComparison.OrdinalIgnoreCase);
+                    edges.Add(new DxfPreviewEntity { Type = "LINE", Points = { a, b } });
+                    continue;
                 }
-                else if (code == "0")
-                {
-                    if (string.Equals(value, "ENDSEC", StringComparison.OrdinalIgnoreCase))
-                    {
-                        entitiesEnd = starts[i];
-                        break;
-                    }
-                    current = new Entity { Type = value.ToUpperInvariant() };
-                    entities.Add(current);
-                }
-                else if (current != null && int.TryParse(code, NumberStyles.Integer, CultureInfo.InvariantCulture, out number))
-                {
-                    current.Codes.Add(new KeyValuePair<int, string>(number, value));
-                }
+                DxfPreviewEntity.BulgeArc(a, b, out double cx, out double cy, out double radius, out double startRad, out double sweepRad);
+                double from = (sweepRad > 0 ? startRad : startRad + sweepRad) * 180.0 / Math.PI;
+                edges.Add(new DxfPreviewEntity { Type = "ARC", Points = { new[] { cx, cy, 0.0 } }, Radius = radius, StartDeg = from, EndDeg = from + Math.Abs(sweepRad) * 180.0 / Math.PI });
             }
-            return entities;
-        }
-
-        private static void AddEdges(Entity entity, List<Edge> edges)
-        {
-            if (entity.Type == "LINE")
-            {
-                edges.Add(new Edge { Ax = entity.Number(10), Ay = entity.Number(20), Bx = entity.Number(11), By = entity.Number(21) });
-            }
-            else if (entity.Type == "ARC")
-            {
-                edges.Add(new Edge { IsArc = true, Ax = entity.Number(10), Ay = entity.Number(20), R = entity.Number(40), Start = entity.Number(50), End = entity.Number(51) });
-            }
-            else if (entity.Type == "LWPOLYLINE")
-            {
-                // Each vertex is a 10/20 pair; a 42 after it is the bulge of the segment it starts.
-                var points = new List<double[]>();
-                foreach (var pair in entity.Codes)
-                {
-                    double value;
-                    double.TryParse(pair.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
-                    if (pair.Key == 10) points.Add(new[] { value, 0.0, 0.0 });
-                    else if (pair.Key == 20 && points.Count > 0) points[points.Count - 1][1] = value;
-                    else if (pair.Key == 42 && points.Count > 0) points[points.Count - 1][2] = value;
-                }
-                int flags;
-                int.TryParse(entity.Text(70), out flags);
-                int segments = (flags & 1) != 0 ? points.Count : points.Count - 1;
-                for (int i = 0; i < segments; i++)
-                {
-                    double[] a = points[i];
-                    double[] b = points[(i + 1) % points.Count];
-                    edges.Add(a[2] == 0.0 ? new Edge { Ax = a[0], Ay = a[1], Bx = b[0], By = b[1] } : BulgeArc(a, b));
-                }
-            }
-        }
-
-        /// <summary>A bulge b is tan(sweep/4); positive runs counter-clockwise from a to b.</summary>
-        private static Edge BulgeArc(double[] a, double[] b)
-        {
-            double[] from = a[2] > 0 ? a : b;
-            double[] to = a[2] > 0 ? b : a;
-            double sweep = 4.0 * Math.Atan(Math.Abs(a[2]));
-            double chordX = to[0] - from[0], chordY = to[1] - from[1];
-            double chord = Math.Sqrt(chordX * chordX + chordY * chordY);
-            double radius = chord / (2.0 * Math.Sin(sweep / 2.0));
-            // The centre lies on the chord's left normal, at a signed distance that turns negative past a half circle.
-            double offset = radius * Math.Cos(sweep / 2.0) / chord;
-            double cx = (from[0] + to[0]) / 2.0 - chordY * offset;
-            double cy = (from[1] + to[1]) / 2.0 + chordX * offset;
-            return new Edge
-            {
-                IsArc = true, Ax = cx, Ay = cy, R = radius,
-                Start = Math.Atan2(from[1] - cy, from[0] - cx) * 180.0 / Math.PI,
-                End = Math.Atan2(to[1] - cy, to[0] - cx) * 180.0 / Math.PI
-            };
         }
 
         /// <summary>
@@ -213,19 +100,19 @@ namespace SheetMetalDxfExporter
         /// tangent there and pointing into the sheet, toward the bend line's other end (ox, oy).
         /// Returns false when no edge lies within the tolerance.
         /// </summary>
-        private static bool AddNotch(StringBuilder dxf, List<Edge> edges, double x, double y, double ox, double oy,
+        private static bool AddNotch(StringBuilder dxf, List<DxfPreviewEntity> edges, double x, double y, double ox, double oy,
             double widthMm, double depthMm, NotchShape shape, string layer, string newline)
         {
             double best = EdgeToleranceMm;
             double px = 0, py = 0, tx = 0, ty = 0;
             bool found = false;
-            foreach (Edge edge in edges)
+            foreach (DxfPreviewEntity edge in edges)
             {
                 double cx, cy, cdx, cdy;
                 ClosestPoint(edge, x, y, out cx, out cy, out cdx, out cdy);
                 double distance = Math.Sqrt((cx - x) * (cx - x) + (cy - y) * (cy - y));
                 double length = Math.Sqrt(cdx * cdx + cdy * cdy);
-                if (distance <= best && length > 1e-9)
+                if (distance < best && length > 1e-9)
                 {
                     best = distance;
                     px = cx; py = cy; tx = cdx / length; ty = cdy / length;
@@ -271,32 +158,33 @@ namespace SheetMetalDxfExporter
             return true;
         }
 
-        /// <summary>The point of the edge nearest (x, y), and the edge's direction there.</summary>
-        private static void ClosestPoint(Edge edge, double x, double y, out double cx, out double cy, out double dx, out double dy)
+        /// <summary>The point of a LINE or ARC nearest (x, y), and the edge's direction there.</summary>
+        private static void ClosestPoint(DxfPreviewEntity edge, double x, double y, out double cx, out double cy, out double dx, out double dy)
         {
-            if (!edge.IsArc)
+            double ax = edge.Points[0][0], ay = edge.Points[0][1];
+            if (edge.Type == "LINE")
             {
-                dx = edge.Bx - edge.Ax;
-                dy = edge.By - edge.Ay;
+                dx = edge.Points[1][0] - ax;
+                dy = edge.Points[1][1] - ay;
                 double squared = dx * dx + dy * dy;
-                double t = squared > 0 ? Math.Max(0.0, Math.Min(1.0, ((x - edge.Ax) * dx + (y - edge.Ay) * dy) / squared)) : 0.0;
-                cx = edge.Ax + dx * t;
-                cy = edge.Ay + dy * t;
+                double t = squared > 0 ? Math.Max(0.0, Math.Min(1.0, ((x - ax) * dx + (y - ay) * dy) / squared)) : 0.0;
+                cx = ax + dx * t;
+                cy = ay + dy * t;
                 return;
             }
 
-            double angle = Math.Atan2(y - edge.Ay, x - edge.Ax) * 180.0 / Math.PI;
-            double sweep = Positive(edge.End - edge.Start);
-            if (Positive(angle - edge.Start) > sweep)
+            double angle = Math.Atan2(y - ay, x - ax) * 180.0 / Math.PI;
+            if (Positive(angle - edge.StartDeg) > Positive(edge.EndDeg - edge.StartDeg))
             {
                 // Outside the arc's sweep the nearest point is one of its ends.
-                double ex = edge.Ax + edge.R * Math.Cos(edge.End * Math.PI / 180.0), ey = edge.Ay + edge.R * Math.Sin(edge.End * Math.PI / 180.0);
-                double sx = edge.Ax + edge.R * Math.Cos(edge.Start * Math.PI / 180.0), sy = edge.Ay + edge.R * Math.Sin(edge.Start * Math.PI / 180.0);
-                angle = (ex - x) * (ex - x) + (ey - y) * (ey - y) < (sx - x) * (sx - x) + (sy - y) * (sy - y) ? edge.End : edge.Start;
+                double[][] ends = edge.Ends();
+                double toStart = Math.Pow(ends[0][0] - x, 2) + Math.Pow(ends[0][1] - y, 2);
+                double toEnd = Math.Pow(ends[1][0] - x, 2) + Math.Pow(ends[1][1] - y, 2);
+                angle = toEnd < toStart ? edge.EndDeg : edge.StartDeg;
             }
             double radians = angle * Math.PI / 180.0;
-            cx = edge.Ax + edge.R * Math.Cos(radians);
-            cy = edge.Ay + edge.R * Math.Sin(radians);
+            cx = ax + edge.Radius * Math.Cos(radians);
+            cy = ay + edge.Radius * Math.Sin(radians);
             dx = -Math.Sin(radians);
             dy = Math.Cos(radians);
         }
