@@ -340,8 +340,8 @@ namespace SheetMetalDxfExporter
             }
             catch (Exception ex)
             {
-                Logger.WriteLine("TaskPaneUI open: " + ex.Message);
-                Log(ex.Message);
+                Logger.WriteLine("TaskPaneUI open " + path + ": " + ex.Message);
+                Log(path + ": " + ex.Message);
             }
         }
 
