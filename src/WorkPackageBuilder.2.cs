@@ -108,7 +108,7 @@ namespace SheetMetalDxfExporter
  /// Replaces Turkish letters with plain ASCII look-alikes, then truncates to max characters. A null
  /// input gives an empty string; for example "Çelik" with max 3 becomes "Cel".
  /// </summary>
- private static string Ascii(string s, int max)
+ internal static string Ascii(string s, int max)
  {
  s = (s ?? "").Replace('ı','i').Replace('İ','I').Replace('ş','s').Replace('Ş','S').Replace('ğ','g').Replace('Ğ','G').Replace('ü','u').Replace('Ü','U').Replace('ö','o').Replace('Ö','O').Replace('ç','c').Replace('Ç','C');
  return s.Length <= max ? s : s.Substring(0, max);

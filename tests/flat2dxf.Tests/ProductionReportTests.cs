@@ -1,0 +1,126 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using ClosedXML.Excel;
+using SheetMetalDxfExporter;
+using SheetMetalDxfExporter.Localization;
+using SheetMetalDxfExporter.Services;
+using Xunit;
+
+namespace Flat2Dxf.Tests
+{
+    public class ProductionReportTests
+    {
+        private static string TempFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "f2d-" + Path.GetRandomFileName());
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        private static IXLCell Find(IXLWorksheet sheet, string key)
+        {
+            return sheet.CellsUsed().First(c => c.GetString() == LocalizationManager.T(key));
+        }
+
+        [Fact]
+        public void OutputsWhoseFlagIsOffAreNotWritten()
+        {
+            string folder = TempFolder();
+            var parts = new List<SheetMetalPartInfo> { new SheetMetalPartInfo { PartName = "P1", Quantity = 1 } };
+
+            var result = ProductionReportWriter.Write(folder, parts, new ReportOptions { GenerateExcel = false, GenerateCsv = false, GeneratePdf = false });
+
+            Assert.Equal(new[] { "", "", "" }, new[] { result.XlsxPath, result.CsvPath, result.PdfPath });
+            Assert.Empty(Directory.GetFiles(folder));
+        }
+
+        [Fact]
+        public void WorkbookHasARowPerPartWithApprovalListAndCountsAFailedPartAsMissingDxf()
+        {
+            string folder = TempFolder();
+            string dxf = DxfRulesTests.WriteDxf(folder, "a.dxf", ("CUT", 0, 0, 10, 0));
+            var parts = new List<SheetMetalPartInfo>
+            {
+                new SheetMetalPartInfo { PartName = "Bracket", Quantity = 3, Material = "S235", ThicknessMm = 2, DxfPath = dxf },
+                new SheetMetalPartInfo { PartName = "Failed", Quantity = 2, DxfPath = null },
+            };
+
+            var result = ProductionReportWriter.Write(folder, parts, new ReportOptions { GeneratePdf = false });
+
+            Assert.Equal(LocalizationManager.T("ProductionListFileBase") + ".xlsx", Path.GetFileName(result.XlsxPath));
+            using (var workbook = new XLWorkbook(result.XlsxPath))
+            {
+                IXLWorksheet sheet = workbook.Worksheet(LocalizationManager.T("ReportSheetName"));
+                IXLCell quantity = Find(sheet, "HeaderQuantity");
+                int approvalColumn = Find(sheet, "HeaderApproval").Address.ColumnNumber;
+                for (int i = 0; i < parts.Count; i++)
+                {
+                    IXLRow row = quantity.CellBelow(i + 1).WorksheetRow();
+                    Assert.Equal(parts[i].PartName, row.Cell(1).GetString());
+                    Assert.Equal(parts[i].Quantity, quantity.CellBelow(i + 1).GetValue<int>());
+                    Assert.Contains(LocalizationManager.T("ApprovalApproved"), row.Cell(approvalColumn).GetDataValidation().Value);
+                }
+                Assert.True(quantity.CellBelow(parts.Count + 1).IsEmpty());
+                Assert.Equal(1, Find(sheet, "MissingDxf").WorksheetRow().LastCellUsed().GetValue<int>());
+                Assert.Equal(5, Find(sheet, "TotalQuantity").WorksheetRow().LastCellUsed().GetValue<int>());
+            }
+            string[] csv = File.ReadAllLines(result.CsvPath);
+            Assert.Equal(LocalizationManager.T("ProductionCsvHeader"), csv[0]);
+            Assert.StartsWith("Failed;", csv[2]);
+        }
+
+        [Fact]
+        public void EmptyListGivesNoRecords()
+        {
+            var result = ProductionReportWriter.Write(TempFolder(), new List<SheetMetalPartInfo>(), new ReportOptions { ReportOrientation = "Portrait" });
+
+            using (var workbook = new XLWorkbook(result.XlsxPath))
+            {
+                IXLWorksheet sheet = workbook.Worksheet(1);
+                Assert.Equal(Find(sheet, "HeaderPartName").CellBelow().Address, Find(sheet, "NoRecords").Address);
+                Assert.Equal(XLPageOrientation.Portrait, sheet.PageSetup.PageOrientation);
+            }
+            Assert.Contains(LocalizationManager.T("NoRecords"), File.ReadAllText(result.PdfPath));
+            Assert.Single(File.ReadAllLines(result.CsvPath));
+        }
+
+        /// <summary>
+        /// Each DXF folder gets its cutting list from the Excel stand-in; with no Excel to be made
+        /// (the stand-in's assembly moved out of the folders CreateObject searches), the text PDF.
+        /// </summary>
+        [Fact]
+        public void CuttingListsGoThroughExcelAndFallBackToTextWithoutIt()
+        {
+            string folder = TempFolder();
+            var parts = new List<SheetMetalPartInfo>
+            {
+                new SheetMetalPartInfo { PartName = "A", Quantity = 1, DxfPath = DxfRulesTests.WriteDxf(Path.Combine(folder, "2mm"), "a.dxf", ("CUT", 0, 0, 10, 0)) },
+                new SheetMetalPartInfo { PartName = "B", Quantity = 2, DxfPath = DxfRulesTests.WriteDxf(Path.Combine(folder, "3mm"), "b.dxf", ("CUT", 0, 0, 10, 0)) },
+            };
+
+            var excelRoute = WorkPackageBuilder.Build(folder, parts, new ReportOptions(), new string[0], "");
+
+            Assert.Equal(2, excelRoute.MaterialPdfPaths.Count);
+            foreach (string pdf in excelRoute.MaterialPdfPaths)
+            {
+                string text = File.ReadAllText(pdf);
+                Assert.StartsWith("%PDF", text);
+                Assert.DoesNotContain("Montaj Gorseli", text);
+            }
+
+            string standIn = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ExcelStandIn.dll");
+            File.Move(standIn, standIn + ".off");
+            try
+            {
+                var textRoute = WorkPackageBuilder.Build(folder, parts.Take(1).ToList(), new ReportOptions(), new string[0], "");
+                Assert.Contains("Montaj Gorseli", File.ReadAllText(textRoute.MaterialPdfPaths.Single()));
+            }
+            finally
+            {
+                File.Move(standIn + ".off", standIn);
+            }
+        }
+    }
+}
