@@ -43,11 +43,8 @@ namespace SolidWorksStandIn
                 Console.Error.WriteLine("No add-in of " + args[0] + " is registered under HKLM\\" + AddinsKey);
                 return 1;
             }
-            using (Form window = CreateWindow(app))
-            {
-                window.FormClosed += (s, e) => addin.DisconnectFromSW();
+            using (Form window = CreateWindow(app, addin))
                 Application.Run(window);
-            }
             return 0;
         }
 
@@ -99,8 +96,11 @@ namespace SolidWorksStandIn
             }
         }
 
-        /// <summary>The main window: the open document's components, and the add-in's task panes docked on the right.</summary>
-        public static Form CreateWindow(StandInApp app)
+        /// <summary>
+        /// The main window: the open document's components, and the add-in's task panes docked on
+        /// the right. Closing it disconnects the add-in.
+        /// </summary>
+        public static Form CreateWindow(StandInApp app, ISwAddin addin)
         {
             ModelDoc2 doc = app.ActiveDoc as ModelDoc2;
             Form window = new Form { Text = "SolidWorks stand-in - " + (doc?.GetTitle() ?? "no document"), Width = 1100, Height = 750 };
@@ -117,6 +117,7 @@ namespace SolidWorksStandIn
                 pane.Controls.Add(view.Control);
                 window.Controls.Add(pane);
             }
+            window.FormClosed += (s, e) => addin.DisconnectFromSW();
             return window;
         }
     }

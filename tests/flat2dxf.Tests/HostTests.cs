@@ -33,10 +33,9 @@ namespace Flat2Dxf.Tests
             Assert.IsType<SwAddin>(addin);
             Assert.Equal("frame.SLDASM", ((ModelDoc2)app.ActiveDoc).GetTitle());
             TaskPaneUI pane = Assert.IsType<TaskPaneUI>(app.TaskpaneViews.Single().Control);
-            using (Form window = Program.CreateWindow(app))
+            using (Form window = Program.CreateWindow(app, addin))
             {
                 Assert.Same(window, pane.FindForm());
-                window.FormClosed += (s, e) => addin.DisconnectFromSW();
                 window.Show();
                 window.Close();
             }
