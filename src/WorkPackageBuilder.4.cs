@@ -41,15 +41,16 @@ namespace SheetMetalDxfExporter
                 sheet.Range["D3"].Value2 = LocalizationManager.T("Date") + ": " + DateTime.Now.ToString("yyyy-MM-dd HH:mm");
                 sheet.Range["A4"].Value2 = LocalizationManager.T("TotalItems") + ": " + folderParts.Count;
                 sheet.Range["D4"].Value2 = LocalizationManager.T("TotalQuantity") + ": " + folderParts.Sum(x => x.Quantity);
-                AddPicture(sheet, GetValidPng(options.AssemblyImagePath), 1, 7, 96, 56);
 
                 string[] headers = { LocalizationManager.T("HeaderPartName"), LocalizationManager.T("HeaderRevision"), LocalizationManager.T("HeaderMaterial"), LocalizationManager.T("HeaderThickness"), LocalizationManager.T("HeaderQuantity"), LocalizationManager.T("IsoImage"), "2D " + LocalizationManager.T("HeaderPreview"), LocalizationManager.T("HeaderApproval") };
-                double[] widths = { 26, 6, 16, 9, 6, 18, 18, 10 };
+                double[] widths = { 26, 6, 16, 10, 6, 18, 18, 10 };
                 for (int c = 0; c < headers.Length; c++)
                 {
                     sheet.Cells[CuttingListHeaderRow, c + 1].Value2 = headers[c];
                     sheet.Columns[((char)('A' + c)).ToString()].ColumnWidth = widths[c];
                 }
+                // Pictures keep the place they are given, so they go in after the columns are sized.
+                AddPicture(sheet, GetValidPng(options.AssemblyImagePath), 1, 7, 96, 56);
                 dynamic header = sheet.Range["A" + CuttingListHeaderRow + ":H" + CuttingListHeaderRow];
                 header.Font.Bold = true;
                 header.Interior.Color = ColorToOle(217, 225, 242);

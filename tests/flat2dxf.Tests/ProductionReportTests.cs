@@ -1,33 +1,64 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Threading;
 using ClosedXML.Excel;
 using SheetMetalDxfExporter;
 using SheetMetalDxfExporter.Localization;
 using SheetMetalDxfExporter.Services;
+using SolidWorks.Interop.swconst;
+using SolidWorksStandIn;
 using Xunit;
 
 namespace Flat2Dxf.Tests
 {
     public class ProductionReportTests
     {
-        private static string TempFolder()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "f2d-" + Path.GetRandomFileName());
-            Directory.CreateDirectory(folder);
-            return folder;
-        }
-
         private static IXLCell Find(IXLWorksheet sheet, string key)
         {
             return sheet.CellsUsed().First(c => c.GetString() == LocalizationManager.T(key));
         }
 
+        /// <summary>
+        /// The export job with every report on: the production list as workbook, CSV and PDF, and
+        /// a work package whose cutting list of each DXF folder comes through the Excel route.
+        /// </summary>
+        [Fact]
+        public void ExportOfTheSampleAssemblyWritesTheProductionListAndExcelCuttingLists()
+        {
+            var app = new StandInApp();
+            int errors = 0, warnings = 0;
+            app.OpenDoc6(HostTests.SampleAssembly, (int)swDocumentTypes_e.swDocASSEMBLY, (int)swOpenDocOptions_e.swOpenDocOptions_Silent, "", ref errors, ref warnings);
+            var options = new ReportOptions { GenerateExcel = true, GenerateCsv = true, GeneratePdf = true, GenerateZip = true, ProjectName = "Frame" };
+
+            ExportManager.ExportResult result = new ExportManager(app, 1.0, 1.0, "Triangle", options).ExportAsync(DxfRulesTests.TempFolder(), null, CancellationToken.None);
+
+            using (var workbook = new XLWorkbook(result.BomPath))
+            {
+                IXLCell quantity = Find(workbook.Worksheet(1), "HeaderQuantity");
+                Assert.Equal(new[] { 2, 1, 1 }, Enumerable.Range(1, result.TotalParts).Select(i => quantity.CellBelow(i).GetValue<int>()));
+                Assert.True(quantity.CellBelow(result.TotalParts + 1).IsEmpty());
+            }
+            Assert.Equal(result.TotalParts + 1, File.ReadAllLines(result.CsvPath).Length);
+            Assert.StartsWith("%PDF", File.ReadAllText(result.PdfPath));
+            string[] dxfFolders = Directory.GetFiles(result.OutputFolder, "*.dxf", SearchOption.AllDirectories)
+                .Select(Path.GetDirectoryName).Where(d => Path.GetFileName(d) != "_preview").Distinct().ToArray();
+            using (ZipArchive zip = ZipFile.OpenRead(result.ZipPath))
+            {
+                var cuttingLists = zip.Entries.Where(e => e.Name == LocalizationManager.T("CuttingListFileName")).ToList();
+                Assert.Equal(dxfFolders.Length, cuttingLists.Count);
+                foreach (ZipArchiveEntry entry in cuttingLists)
+                    using (var reader = new StreamReader(entry.Open()))
+                        Assert.DoesNotContain("Montaj Gorseli", reader.ReadToEnd());
+            }
+        }
+
         [Fact]
         public void OutputsWhoseFlagIsOffAreNotWritten()
         {
-            string folder = TempFolder();
+            string folder = DxfRulesTests.TempFolder();
             var parts = new List<SheetMetalPartInfo> { new SheetMetalPartInfo { PartName = "P1", Quantity = 1 } };
 
             var result = ProductionReportWriter.Write(folder, parts, new ReportOptions { GenerateExcel = false, GenerateCsv = false, GeneratePdf = false });
@@ -39,7 +70,7 @@ namespace Flat2Dxf.Tests
         [Fact]
         public void WorkbookHasARowPerPartWithApprovalListAndCountsAFailedPartAsMissingDxf()
         {
-            string folder = TempFolder();
+            string folder = DxfRulesTests.TempFolder();
             string dxf = DxfRulesTests.WriteDxf(folder, "a.dxf", ("CUT", 0, 0, 10, 0));
             var parts = new List<SheetMetalPartInfo>
             {
@@ -74,7 +105,7 @@ namespace Flat2Dxf.Tests
         [Fact]
         public void EmptyListGivesNoRecords()
         {
-            var result = ProductionReportWriter.Write(TempFolder(), new List<SheetMetalPartInfo>(), new ReportOptions { ReportOrientation = "Portrait" });
+            var result = ProductionReportWriter.Write(DxfRulesTests.TempFolder(), new List<SheetMetalPartInfo>(), new ReportOptions { ReportOrientation = "Portrait" });
 
             using (var workbook = new XLWorkbook(result.XlsxPath))
             {
@@ -93,7 +124,7 @@ namespace Flat2Dxf.Tests
         [Fact]
         public void CuttingListsGoThroughExcelAndFallBackToTextWithoutIt()
         {
-            string folder = TempFolder();
+            string folder = DxfRulesTests.TempFolder();
             var parts = new List<SheetMetalPartInfo>
             {
                 new SheetMetalPartInfo { PartName = "A", Quantity = 1, DxfPath = DxfRulesTests.WriteDxf(Path.Combine(folder, "2mm"), "a.dxf", ("CUT", 0, 0, 10, 0)) },
