@@ -25,6 +25,8 @@ namespace Flat2Dxf.Tests
         [Fact]
         public void StartConnectsTheTaskPaneOnTheSampleAssemblyAndDisconnectsWhenTheWindowCloses()
         {
+            // Unregistered first, as an earlier start leaves the add-in registered.
+            Program.CallRegistrationMethods(typeof(SwAddin).Assembly, typeof(ComUnregisterFunctionAttribute));
             string[] before = RegisteredAddins();
             StandInApp app = new StandInApp();
 
