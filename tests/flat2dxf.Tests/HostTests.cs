@@ -14,7 +14,7 @@ namespace Flat2Dxf.Tests
     public class HostTests
     {
         internal static readonly string SampleAssembly = Path.GetFullPath(Path.Combine(
-            AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "samples", "frame.SLDASM"));
+            Path.GetDirectoryName(typeof(HostTests).Assembly.Location), "..", "..", "..", "..", "..", "stubs", "samples", "frame.SLDASM"));
 
         private static string[] RegisteredAddins()
         {

@@ -62,7 +62,7 @@ namespace Flat2Dxf.Tests
             AppSettings settings = AppSettings.Load();
             var app = new StandInApp();
             int errors = 0, warnings = 0;
-            string assembly = Path.GetFullPath(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "samples", "frame.SLDASM"));
+            string assembly = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(NotchTests).Assembly.Location), "..", "..", "..", "..", "..", "stubs", "samples", "frame.SLDASM"));
             app.OpenDoc6(assembly, (int)swDocumentTypes_e.swDocASSEMBLY, (int)swOpenDocOptions_e.swOpenDocOptions_Silent, "", ref errors, ref warnings);
             var options = new ReportOptions { DxfOutputMode = settings.DxfOutputMode, GenerateImages = false, GenerateZip = false, GenerateDrw = false };
             string job = DxfRulesTests.TempFolder();
