@@ -50,7 +50,7 @@ namespace SheetMetalDxfExporter.Services
                     ParseThickness(ReadCustomProperty(modelDoc, "THICKNESS")),
                     ParseThickness(ReadCustomProperty(modelDoc, "Sheet Thickness")),
                     ParseThickness(ReadCustomProperty(modelDoc, "SHEET_THICKNESS")),
-                    ParseThickness(ReadCustomProperty(modelDoc, "Sac KalÄ±nlÄ±ÄŸÄ±")),
+                    ParseThickness(ReadCustomProperty(modelDoc, "Sac Kalınlığı")),
                     ParseThickness(ReadCustomProperty(modelDoc, "SAC_KALINLIGI")));
 
             if (thickness > 0) return thickness;

@@ -304,7 +304,7 @@ namespace SheetMetalDxfExporter.Services
                 // Rebuilds the whole general-tolerance block from options, using fixed defaults
                 // for roughness and linear and angular tolerances. Lines are joined with CRLF to
                 // match SolidWorks note text.
-                return L("DrawingTbUnlessBlock", "UNLESS OTHERWISE SPECIFIED:") + "\r\n" +
+                return L("DrawingTbUnlessBlock", "UNLESS OTHERWISE SPECIFIED:").Split('\r', '\n')[0] + "\r\n" +
                        L("DrawingTbSurfaceFinish", "SURFACE FINISH") + ": " + FirstNonEmpty(options?.SurfaceRoughness, "6.4 um") + "\r\n" +
                        L("DrawingTbFabricationTolerances", "FABRICATION TOLERANCES") + ":\r\n" +
                        "   " + L("DrawingTbLinear", "LINEAR") + ": " + FirstNonEmpty(options?.ManufacturingToleranceLinear, "+/-0.2 mm") + "\r\n" +

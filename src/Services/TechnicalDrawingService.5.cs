@@ -205,7 +205,7 @@ namespace SheetMetalDxfExporter.Services
                         string text = FormatMm(entity.Radius * 2.0);
                         if (holeNotes.Add(text))
                         {
-                            InsertFlatPatternAutoNote(drawingModel, "Ã˜" + text, mapX(entity.Cx) + ViewLabelGapAbove, mapY(entity.Cy) + ViewLabelGapAbove, 0.0028);
+                            InsertFlatPatternAutoNote(drawingModel, "Ø" + text, mapX(entity.Cx) + ViewLabelGapAbove, mapY(entity.Cy) + ViewLabelGapAbove, 0.0028);
                         }
                         continue;
                     }
@@ -237,7 +237,7 @@ namespace SheetMetalDxfExporter.Services
                         // with text.
                         if (verticalLine && innerLine && bendNotes < 6)
                         {
-                            InsertFlatPatternAutoNote(drawingModel, "DOWN 90Â° R3", mapX(midX) + 0.004, mapY((entity.Y1 + entity.Y2) / 2.0), 0.0025);
+                            InsertFlatPatternAutoNote(drawingModel, "DOWN 90° R3", mapX(midX) + 0.004, mapY((entity.Y1 + entity.Y2) / 2.0), 0.0025);
                             bendNotes++;
                         }
                     }
