@@ -1,5 +1,6 @@
 // Stand-in for SolidWorks (not part of the add-in): the ModelDoc2 members that only drawings
-// use. Placeholders here; the drawing stand-in (issue 7) owns this file.
+// use. A part or an assembly has nothing to select, save this way, sketch or annotate here, so
+// these do nothing or fail; StandInDrawing (DrawingDocument.cs) overrides them.
 using SolidWorks.Interop.sldworks;
 
 namespace SolidWorksStandIn
