@@ -94,7 +94,7 @@ namespace SolidWorksStandIn
             text.Append(key).Append(": ").Append(string.Join(" | ", fields.Select(f => f ?? string.Empty))).Append('\n');
         }
 
-        private static string N(double value) => value.ToString("R", CultureInfo.InvariantCulture);
+        private static string N(double value) => value.ToString("0.#######", CultureInfo.InvariantCulture);
 
         private static double D(string value) => double.Parse(value, NumberStyles.Float, CultureInfo.InvariantCulture);
 

@@ -18,10 +18,10 @@ namespace SolidWorksStandIn
         /// </summary>
         public static readonly string[] TitleBlockNotes =
         {
-            "TITLE:", "DWG NO.", "REVISION", "SCALE:1:1", "WEIGHT:", "MATERIAL:", "Material <not specified>", "FINISH:",
+            "TITLE:", "DWG NO.", "REVISION", "SCALE:1:1", "WEIGHT:", "FINISH:", "MATERIAL:", "Material <not specified>",
+            "NAME", "SIGNATURE", "DATE", "DRAWN", "CHK'D", "APPV'D", "MFG", "Q.A",
             "UNLESS OTHERWISE SPECIFIED:\r\nDIMENSIONS ARE IN MILLIMETERS\r\nSURFACE FINISH:\r\nTOLERANCES:\r\n   LINEAR:\r\n   ANGULAR:",
-            "DEBURR AND\r\nBREAK SHARP\r\nEDGES", "NAME", "SIGNATURE", "DATE", "DRAWN", "CHK'D", "APPV'D", "MFG", "Q.A",
-            "DIMENSIONS ARE IN MILLIMETRES - DO NOT SCALE DRAWING"
+            "DEBURR AND\r\nBREAK SHARP\r\nEDGES", "DIMENSIONS ARE IN MILLIMETRES - DO NOT SCALE DRAWING"
         };
 
         public StandInSheet(StandInDrawing drawing, string name, double width, double height, double scale)
@@ -62,8 +62,12 @@ namespace SolidWorksStandIn
             FormatPath = formatPath ?? string.Empty;
             SheetView.Notes.RemoveAll(n => n.Kind == StandInNote.FormatKind);
             if (FormatPath.Length == 0) return;
+            // Four columns of one-line fields, then the two blocks of lines and the unit note under them.
             for (int i = 0; i < TitleBlockNotes.Length; i++)
-                SheetView.AddNote(StandInNote.FormatKind, TitleBlockNotes[i], Width - 0.19 + i % 3 * 0.062, 0.075 - i / 3 * 0.011, 0.0025);
+            {
+                double x = i < 16 ? Width - 0.19 + i % 4 * 0.045 : i == 17 ? Width - 0.1 : Width - 0.19;
+                SheetView.AddNote(StandInNote.FormatKind, TitleBlockNotes[i], x, i < 16 ? 0.075 - i / 4 * 0.009 : i < 18 ? 0.039 : 0.018, 0.0025);
+            }
         }
 
         /// <summary>Standard ISO sizes for A1–A4 (landscape), else the width and height given.</summary>
