@@ -152,18 +152,23 @@ namespace SolidWorksStandIn
             return CreateDrawViewFromModelView3(_paletteModelPath, PaletteViewName, LocX, LocY, LocZ);
         }
 
-        /// <summary>Null when the model is not a part, or a flat pattern is asked of a part that is not sheet metal.</summary>
+        /// <summary>
+        /// Null when the model is not a part, its geometry shows nothing from that side, or a flat
+        /// pattern is asked of a part that is not sheet metal.
+        /// </summary>
         private StandInView CreateView(string modelPath, string orientation, double x, double y)
         {
             StandInPart part = App.LoadDocument(modelPath) as StandInPart;
             if (CurrentSheet == null || part == null || (orientation == FlatPatternViewName && part.SheetMetal == null)) return null;
-            StandInView view = new StandInView(CurrentSheet, "Drawing View" + ++ViewCount, orientation, part.GetPathName(), part)
+            StandInView view = new StandInView(CurrentSheet, "Drawing View" + (ViewCount + 1), orientation, part.GetPathName(), part)
             {
                 X = x,
                 Y = y,
                 ScaleDecimal = CurrentSheet.Scale,
                 ReferencedConfiguration = part.ActiveConfigurationName
             };
+            if (view.ModelSize().Any(size => size <= 0)) return null;
+            ViewCount++;
             CurrentSheet.Views.Add(view);
             return view;
         }
