@@ -18,21 +18,6 @@ namespace Flat2Dxf.Tests
     {
         private static readonly string SideBracket = Path.Combine(Path.GetDirectoryName(HostTests.SampleAssembly), "side-bracket.SLDPRT");
 
-        private static string TempFolder()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "f2d-" + Path.GetRandomFileName());
-            Directory.CreateDirectory(folder);
-            return folder;
-        }
-
-        private static StandInApp Open(string path)
-        {
-            StandInApp app = new StandInApp();
-            int errors = 0, warnings = 0;
-            Assert.NotNull(app.OpenDoc6(path, (int)swDocumentTypes_e.swDocASSEMBLY, (int)swOpenDocOptions_e.swOpenDocOptions_Silent, "", ref errors, ref warnings));
-            return app;
-        }
-
         private static ExportManager.ExportResult ExportWithDrawings(StandInApp app, string job)
         {
             return new ExportManager(app, 1.0, 1.0, "Triangle", new ReportOptions { GenerateDrw = true }).ExportAsync(job, null, CancellationToken.None);
@@ -57,8 +42,8 @@ namespace Flat2Dxf.Tests
         [Fact]
         public void SampleAssemblyExportGivesEachSheetMetalPartAThreeSheetDrawingAndPdf()
         {
-            StandInApp app = Open(HostTests.SampleAssembly);
-            string job = TempFolder();
+            StandInApp app = ExportJobTests.Open(HostTests.SampleAssembly);
+            string job = ExportJobTests.TempFolder();
 
             ExportManager.ExportResult result = ExportWithDrawings(app, job);
 
@@ -96,12 +81,12 @@ namespace Flat2Dxf.Tests
         [Fact]
         public void AFailingViewOrAMissingTemplateEndsInTheErrorReportNotAThrow()
         {
-            string folder = TempFolder();
+            string folder = ExportJobTests.TempFolder();
             // A sheet-metal part whose flat outline is a line: no view shows anything of it.
             File.WriteAllText(Path.Combine(folder, "strip.SLDPRT"), "sheetmetal: 0.002 0.002\nproperty: Material = S235JR\npoint: 0.0 0.0\npoint: 100 0.0\npoint: 50 0.0\n");
             File.WriteAllText(Path.Combine(folder, "job.SLDASM"), "component: strip.SLDPRT\n");
 
-            ExportManager.ExportResult result = ExportWithDrawings(Open(Path.Combine(folder, "job.SLDASM")), TempFolder());
+            ExportManager.ExportResult result = ExportWithDrawings(ExportJobTests.Open(Path.Combine(folder, "job.SLDASM")), ExportJobTests.TempFolder());
 
             string report = File.ReadAllText(result.ErrorReportPath);
             Assert.Equal(0, result.FailureCount);
@@ -112,8 +97,8 @@ namespace Flat2Dxf.Tests
             Directory.Move(templates, templates + ".aside");
             try
             {
-                string job = TempFolder();
-                result = ExportWithDrawings(Open(HostTests.SampleAssembly), job);
+                string job = ExportJobTests.TempFolder();
+                result = ExportWithDrawings(ExportJobTests.Open(HostTests.SampleAssembly), job);
 
                 Assert.Equal(0, result.FailureCount);
                 Assert.Contains("Drawing document could not be created.", File.ReadAllText(result.ErrorReportPath));
@@ -177,7 +162,7 @@ namespace Flat2Dxf.Tests
         {
             StandInApp app = new StandInApp();
             StandInDrawing drawing = NewDrawing(app);
-            string folder = TempFolder();
+            string folder = ExportJobTests.TempFolder();
             string dxf = DxfRulesTests.WriteDxf(folder, "p.dxf", ("CUT", 0, 0, 100, 0), ("BEND_UP", 30, 0, 30, 50), ("BEND_DOWN", 60, 0, 60, 50));
             string csv = Path.Combine(folder, "p_BEND-TABLE.csv");
             File.WriteAllText(csv, "BendNo\n");

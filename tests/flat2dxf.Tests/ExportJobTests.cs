@@ -20,14 +20,14 @@ namespace Flat2Dxf.Tests
             public void Report(ProgressReport value) => OnReport(value);
         }
 
-        private static string TempFolder()
+        internal static string TempFolder()
         {
             string folder = Path.Combine(Path.GetTempPath(), "f2d-" + Path.GetRandomFileName());
             Directory.CreateDirectory(folder);
             return folder;
         }
 
-        private static StandInApp Open(string assemblyPath)
+        internal static StandInApp Open(string assemblyPath)
         {
             StandInApp app = new StandInApp();
             int errors = 0, warnings = 0;
