@@ -175,14 +175,15 @@ namespace SheetMetalDxfExporter.Services
 
             options = options ?? new DrawingExportOptions();
             string notSpecified = L("DrawingNotSpecified", "not specified");
-            string material = L("DrawingMaterial", "Material") + ": " + (SheetMetalReleaseStatusResolver.IsMissingProductionValue(options.Material) ? notSpecified : options.Material.Trim());
+            Func<string, string> valueOrNotSpecified = value => SheetMetalReleaseStatusResolver.IsMissingProductionValue(value) ? notSpecified : value.Trim();
+            string material = L("DrawingMaterial", "Material") + ": " + valueOrNotSpecified(options.Material);
             string thickness = L("DrawingThickness", "Thickness") + ": " + (options.ThicknessMm > 0 ? options.ThicknessMm.ToString("0.###", CultureInfo.InvariantCulture) + " mm" : notSpecified);
             List<string> lines = new List<string>();
             if (!flatPatternSheet)
             {
                 lines.Add(material);
                 lines.Add(thickness);
-                lines.Add(L("DrawingFinish", "Finish") + ": " + FirstNonEmpty(options.Finish, notSpecified));
+                lines.Add(L("DrawingFinish", "Finish") + ": " + valueOrNotSpecified(options.Finish));
                 lines.Add(L("DrawingScaleNote", "Scale: AS SHOWN. Each view label controls its own scale."));
                 lines.Add(L("DrawingBendRadiusNote", "Bend radii are internal unless otherwise specified."));
                 lines.Add(L("DrawingToleranceNote", "Cut +/-.20; formed +/-.50; bend +/-1 deg."));

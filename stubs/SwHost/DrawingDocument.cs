@@ -205,6 +205,12 @@ namespace SolidWorksStandIn
             return inserted.ToArray();
         }
 
+        /// <summary>Late-bound: the same overall dimensions for the selected views; 0 when any were added.</summary>
+        public int AutoDimension(int EntitiesToDimension, int HorizontalScheme, int HorizontalPlacement, int VerticalScheme, int VerticalPlacement)
+        {
+            return ((object[])InsertModelAnnotations3(0, 0, false, false, false, true)).Length > 0 ? 0 : 1;
+        }
+
         /// <summary>Late-bound: a callout of the holes the selected view shows, at x, y; null when it shows none.</summary>
         public object InsertHoleCallout2(int Option, double X, double Y, double Z)
         {

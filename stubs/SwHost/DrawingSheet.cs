@@ -178,6 +178,8 @@ namespace SolidWorksStandIn
 
         public bool Select(bool Append) => Sheet.Drawing.Select(this, Append);
 
+        public bool SelectEntity(bool Append) => Select(Append);
+
         /// <summary>[xmin, ymin, xmax, ymax] on the sheet: the model's extent in this view times the scale.</summary>
         public double[] GetOutline()
         {

@@ -169,7 +169,7 @@ namespace Flat2Dxf.Tests
             DrawingResult result = new DrawingResult();
 
             Call("AddSheetMetalNotes", drawing, new DrawingExportOptions { Material = "S235JR", ThicknessMm = 1.5, DxfPath = dxf, BendTableCsvPath = csv, BendTableStatus = "AVAILABLE" }, true, result);
-            Call("AddSheetMetalNotes", drawing, new DrawingExportOptions { Material = "-", Finish = null }, false, result);
+            Call("AddSheetMetalNotes", drawing, new DrawingExportOptions { Material = "-", Finish = "-" }, false, result);
             string[] notes = drawing.CurrentSheet.SheetView.Notes.Skip(StandInSheet.TitleBlockNotes.Length).Select(n => n.Text).ToArray();
 
             Assert.Contains("1. Material: S235JR / Thickness: 1.5 mm", notes[0]);
