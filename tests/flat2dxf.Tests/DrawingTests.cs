@@ -43,7 +43,7 @@ namespace Flat2Dxf.Tests
         public void SampleAssemblyExportGivesEachSheetMetalPartAThreeSheetDrawingAndPdf()
         {
             StandInApp app = ExportJobTests.Open(HostTests.SampleAssembly);
-            string job = ExportJobTests.TempFolder();
+            string job = DxfRulesTests.TempFolder();
 
             ExportManager.ExportResult result = ExportWithDrawings(app, job);
 
@@ -81,12 +81,12 @@ namespace Flat2Dxf.Tests
         [Fact]
         public void AFailingViewOrAMissingTemplateEndsInTheErrorReportNotAThrow()
         {
-            string folder = ExportJobTests.TempFolder();
+            string folder = DxfRulesTests.TempFolder();
             // A sheet-metal part whose flat outline is a line: no view shows anything of it.
             File.WriteAllText(Path.Combine(folder, "strip.SLDPRT"), "sheetmetal: 0.002 0.002\nproperty: Material = S235JR\npoint: 0.0 0.0\npoint: 100 0.0\npoint: 50 0.0\n");
             File.WriteAllText(Path.Combine(folder, "job.SLDASM"), "component: strip.SLDPRT\n");
 
-            ExportManager.ExportResult result = ExportWithDrawings(ExportJobTests.Open(Path.Combine(folder, "job.SLDASM")), ExportJobTests.TempFolder());
+            ExportManager.ExportResult result = ExportWithDrawings(ExportJobTests.Open(Path.Combine(folder, "job.SLDASM")), DxfRulesTests.TempFolder());
 
             string report = File.ReadAllText(result.ErrorReportPath);
             Assert.Equal(0, result.FailureCount);
@@ -97,7 +97,7 @@ namespace Flat2Dxf.Tests
             Directory.Move(templates, templates + ".aside");
             try
             {
-                string job = ExportJobTests.TempFolder();
+                string job = DxfRulesTests.TempFolder();
                 result = ExportWithDrawings(ExportJobTests.Open(HostTests.SampleAssembly), job);
 
                 Assert.Equal(0, result.FailureCount);
@@ -162,7 +162,7 @@ namespace Flat2Dxf.Tests
         {
             StandInApp app = new StandInApp();
             StandInDrawing drawing = NewDrawing(app);
-            string folder = ExportJobTests.TempFolder();
+            string folder = DxfRulesTests.TempFolder();
             string dxf = DxfRulesTests.WriteDxf(folder, "p.dxf", ("CUT", 0, 0, 100, 0), ("BEND_UP", 30, 0, 30, 50), ("BEND_DOWN", 60, 0, 60, 50));
             string csv = Path.Combine(folder, "p_BEND-TABLE.csv");
             File.WriteAllText(csv, "BendNo\n");

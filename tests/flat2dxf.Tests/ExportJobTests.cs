@@ -20,7 +20,7 @@ namespace Flat2Dxf.Tests
             public void Report(ProgressReport value) => OnReport(value);
         }
 
-        internal static string TempFolder()
+        private static string TempFolder()
         {
             string folder = Path.Combine(Path.GetTempPath(), "f2d-" + Path.GetRandomFileName());
             Directory.CreateDirectory(folder);
