@@ -27,7 +27,7 @@ namespace Flat2Dxf.Tests
             return folder;
         }
 
-        private static StandInApp Open(string assemblyPath)
+        internal static StandInApp Open(string assemblyPath)
         {
             StandInApp app = new StandInApp();
             int errors = 0, warnings = 0;
