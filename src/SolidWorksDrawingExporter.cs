@@ -331,7 +331,7 @@ namespace SheetMetalDxfExporter
 
         public static string GetBundledTemplateDirectory()
         {
-            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "templates", "solidworks", "flat2dxf");
+            return Path.Combine(Path.GetDirectoryName(typeof(SolidWorksDrawingExporter).Assembly.Location), "templates", "solidworks", "flat2dxf");
         }
 
         public static string GetPreferredTemplateDirectory()
