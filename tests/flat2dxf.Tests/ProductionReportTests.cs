@@ -119,7 +119,7 @@ namespace Flat2Dxf.Tests
 
         /// <summary>
         /// Each DXF folder gets its cutting list from the Excel stand-in; with no Excel to be made
-        /// (the stand-in's assembly moved out of the folders CreateObject searches), the text PDF.
+        /// (the stand-in's assembly moved away from beside the add-in, where CreateObject looks), the text PDF.
         /// </summary>
         [Fact]
         public void CuttingListsGoThroughExcelAndFallBackToTextWithoutIt()
@@ -141,7 +141,7 @@ namespace Flat2Dxf.Tests
                 Assert.DoesNotContain("Montaj Gorseli", text);
             }
 
-            string standIn = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ExcelStandIn.dll");
+            string standIn = Path.Combine(Path.GetDirectoryName(typeof(WorkPackageBuilder).Assembly.Location), "ExcelStandIn.dll");
             File.Move(standIn, standIn + ".off");
             try
             {
