@@ -119,7 +119,7 @@ namespace SheetMetalDxfExporter.Services
                 for (int i = 0; i < SummaryKeys.Length; i++)
                 {
                     ws.Cell(4 + i, 5).Value = LocalizationManager.T(SummaryKeys[i]);
-                    ws.Cell(4 + i, 7).Value = summary[i];
+                    ws.Cell(4 + i, 8).Value = summary[i];
                 }
                 AddPicture(ws, options.AssemblyImagePath, 4, 9, 110);
                 ws.Cell(11, 1).Value = LocalizationManager.T("Usage");
@@ -142,7 +142,6 @@ namespace SheetMetalDxfExporter.Services
                     ws.Cell(row, 2).Value = part.Revision ?? string.Empty;
                     ws.Cell(row, 3).Value = part.Material ?? string.Empty;
                     ws.Cell(row, 4).Value = part.ThicknessMm;
-                    ws.Cell(row, 4).Style.NumberFormat.Format = "0.###";
                     ws.Cell(row, 5).Value = part.Quantity;
                     AddLink(ws.Cell(row, 6), part.DxfPath);
                     AddLink(ws.Cell(row, 7), part.ImagePath);

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
@@ -119,7 +118,8 @@ namespace Flat2Dxf.Tests
 
         /// <summary>
         /// Each DXF folder gets its cutting list from the Excel stand-in; with no Excel to be made
-        /// (the stand-in's assembly moved away from beside the add-in, where CreateObject looks), the text PDF.
+        /// (the stand-in's assembly moved away from beside the add-in, where CreateObject looks),
+        /// the text PDF.
         /// </summary>
         [Fact]
         public void CuttingListsGoThroughExcelAndFallBackToTextWithoutIt()
