@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -18,13 +19,6 @@ namespace Flat2Dxf.Tests
         {
             public Action<ProgressReport> OnReport = r => { };
             public void Report(ProgressReport value) => OnReport(value);
-        }
-
-        private static string TempFolder()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "f2d-" + Path.GetRandomFileName());
-            Directory.CreateDirectory(folder);
-            return folder;
         }
 
         internal static StandInApp Open(string assemblyPath)
@@ -53,15 +47,49 @@ namespace Flat2Dxf.Tests
         }
 
         [Fact]
+        public void ExportsEverySheetMetalPartOfTheSampleAssembly()
+        {
+            string job = DxfRulesTests.TempFolder();
+            var log = new StepHook();
+            var lines = new List<string>();
+            log.OnReport = r => lines.Add(r.LogLine);
+
+            ExportManager.ExportResult result = Export(Open(HostTests.SampleAssembly), job, log, CancellationToken.None);
+
+            // side-bracket twice (a third copy hidden), channel, cover-plate (lightweight); the shaft
+            // is not sheet metal and its second copy is suppressed.
+            Assert.Equal((3, 3, 0), (result.TotalParts, result.SuccessCount, result.FailureCount));
+            Assert.Contains(lines, l => l.StartsWith("-> side-bracket") && l.EndsWith("x2"));
+            foreach (string part in new[] { "side-bracket", "channel", "cover-plate" })
+            {
+                string revision = Directory.GetDirectories(Path.Combine(job, part)).Single();
+                var quality = DxfQualityInspector.Inspect(Path.Combine(revision, "01_DXF", part + ".dxf"));
+                Assert.True(quality.Ok, quality.Notes);
+                // The bend table is written only for a part with bend lines.
+                bool bends = quality.Report.BendUpLineCount + quality.Report.BendDownLineCount > 0;
+                Assert.Equal(bends, File.Exists(Path.Combine(revision, "05_Reports", part + "_BEND-TABLE.csv")));
+                foreach (string file in new[] { "04_Preview/" + part + "_preview.png", "04_Preview/" + part + "_isometric.png", "01_DXF/_preview/" + part + "_joined.dxf",
+                    "05_Reports/" + part + "_MANIFEST.json", "06_Logs/" + part + "_export_log.txt", "flat2dxf_project.json", "00_Source/" + part + ".url" })
+                {
+                    Assert.True(File.Exists(Path.Combine(revision, file)), file);
+                }
+                using (ZipArchive zip = ZipFile.OpenRead(Path.Combine(revision, "09_Archive", part + "_" + Path.GetFileName(revision) + "_Package.zip")))
+                {
+                    Assert.Contains("01_DXF/" + part + ".dxf", zip.Entries.Select(e => e.FullName));
+                }
+            }
+        }
+
+        [Fact]
         public void PartFileThatCannotBeOpenedEndsInTheErrorReport()
         {
-            string folder = TempFolder();
+            string folder = DxfRulesTests.TempFolder();
             StandInApp app = Open(TwoConfigurationAssembly(folder));
             // After the first row the part document is closed; its file then goes missing, so the
             // second row's reopen fails.
             var hook = new StepHook { OnReport = r => { if (r.CurrentStep == 2 && r.StatusText != null) File.Delete(Path.Combine(folder, "plate.SLDPRT")); } };
 
-            ExportManager.ExportResult result = Export(app, TempFolder(), hook, CancellationToken.None);
+            ExportManager.ExportResult result = Export(app, DxfRulesTests.TempFolder(), hook, CancellationToken.None);
 
             Assert.Equal((2, 1, 1), (result.TotalParts, result.SuccessCount, result.FailureCount));
             Assert.Contains("plate.SLDPRT", File.ReadAllText(result.ErrorReportPath));
@@ -70,12 +98,12 @@ namespace Flat2Dxf.Tests
         [Fact]
         public void CancelStopsTheJobBetweenParts()
         {
-            string folder = TempFolder();
+            string folder = DxfRulesTests.TempFolder();
             StandInApp app = Open(TwoConfigurationAssembly(folder));
             var cancel = new CancellationTokenSource();
             var hook = new StepHook { OnReport = r => { if (r.CurrentStep == 1) cancel.Cancel(); } };
 
-            Assert.Throws<OperationCanceledException>(() => Export(app, TempFolder(), hook, cancel.Token));
+            Assert.Throws<OperationCanceledException>(() => Export(app, DxfRulesTests.TempFolder(), hook, cancel.Token));
         }
     }
 }
