@@ -14,7 +14,7 @@ namespace Flat2Dxf.Tests
     public class HostTests
     {
         internal static readonly string SampleAssembly = Path.GetFullPath(Path.Combine(
-            AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "samples", "frame.SLDASM"));
+            Path.GetDirectoryName(typeof(HostTests).Assembly.Location), "..", "..", "..", "..", "..", "stubs", "samples", "frame.SLDASM"));
 
         private static string[] RegisteredAddins()
         {
@@ -25,6 +25,8 @@ namespace Flat2Dxf.Tests
         [Fact]
         public void StartConnectsTheTaskPaneOnTheSampleAssemblyAndDisconnectsWhenTheWindowCloses()
         {
+            // Unregistered first, as an earlier start leaves the add-in registered.
+            Program.CallRegistrationMethods(typeof(SwAddin).Assembly, typeof(ComUnregisterFunctionAttribute));
             string[] before = RegisteredAddins();
             StandInApp app = new StandInApp();
 
@@ -33,10 +35,9 @@ namespace Flat2Dxf.Tests
             Assert.IsType<SwAddin>(addin);
             Assert.Equal("frame.SLDASM", ((ModelDoc2)app.ActiveDoc).GetTitle());
             TaskPaneUI pane = Assert.IsType<TaskPaneUI>(app.TaskpaneViews.Single().Control);
-            using (Form window = Program.CreateWindow(app))
+            using (Form window = Program.CreateWindow(app, addin))
             {
                 Assert.Same(window, pane.FindForm());
-                window.FormClosed += (s, e) => addin.DisconnectFromSW();
                 window.Show();
                 window.Close();
             }
