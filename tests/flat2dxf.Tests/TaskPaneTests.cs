@@ -30,7 +30,7 @@ namespace Flat2Dxf.Tests
             var addin = Program.Load(app, typeof(SwAddin).Assembly, HostTests.SampleAssembly);
             var pane = (TaskPaneUI)app.TaskpaneViews.Single().Control;
             var dialogs = new List<Form>();
-            using (Form window = Program.CreateWindow(app))
+            using (Form window = Program.CreateWindow(app, addin))
             using (var closer = new System.Windows.Forms.Timer { Interval = 50 })
             {
                 // Every message box or dialog the pane opens is noted and closed, as a user's OK would.
@@ -72,8 +72,8 @@ namespace Flat2Dxf.Tests
                 Assert.Equal(LocalizationManager.T("NeedActivationMsg"), status.Text);
                 Assert.Contains(dialogs, d => d is ActivationForm);
                 Assert.Single(Directory.GetDirectories(root));
+                window.Close();
             }
-            addin.DisconnectFromSW();
         }
     }
 }
