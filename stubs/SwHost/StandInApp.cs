@@ -18,6 +18,8 @@ namespace SolidWorksStandIn
         private readonly List<ModelDoc2> _documents = new List<ModelDoc2>();
         private readonly Dictionary<int, bool> _toggles = new Dictionary<int, bool>();
         private ModelDoc2 _activeDoc;
+        /// <summary>Documents that have had a window, most recently active last.</summary>
+        private readonly List<ModelDoc2> _windows = new List<ModelDoc2>();
 
         public List<StandInTaskpaneView> TaskpaneViews { get; } = new List<StandInTaskpaneView>();
 
@@ -72,7 +74,15 @@ namespace SolidWorksStandIn
         public void AddDocument(ModelDoc2 doc, bool activate)
         {
             if (!_documents.Contains(doc)) _documents.Add(doc);
-            if (activate) _activeDoc = doc;
+            if (activate) Activate(doc);
+        }
+
+        /// <summary>Activates a document's window; closing the active one brings back the one before.</summary>
+        private void Activate(ModelDoc2 doc)
+        {
+            _windows.Remove(doc);
+            _windows.Add(doc);
+            _activeDoc = doc;
         }
 
         /// <summary>
@@ -120,7 +130,7 @@ namespace SolidWorksStandIn
                 Errors = 1;
                 return null;
             }
-            _activeDoc = doc;
+            Activate(doc);
             return doc;
         }
 
@@ -129,7 +139,8 @@ namespace SolidWorksStandIn
             ModelDoc2 doc = Find(Name);
             if (doc == null) return;
             _documents.Remove(doc);
-            if (_activeDoc == doc) _activeDoc = _documents.LastOrDefault();
+            _windows.Remove(doc);
+            if (_activeDoc == doc) _activeDoc = _windows.LastOrDefault();
         }
 
         public object GetDocuments() => _documents.Cast<object>().ToArray();
