@@ -283,7 +283,7 @@ namespace SheetMetalDxfExporter
             {
                 string token = lines[i].Trim();
                 // Section names are detected by the text alone, so any line reading ENTITIES or
-                // ENDSEC toggles the state. Every line is scanned, not only code/value pairs.
+                // ENDSEC toggles the state.
                 if (string.Equals(token, "ENTITIES", StringComparison.OrdinalIgnoreCase))
                 {
                     inEntities = true;
@@ -297,8 +297,9 @@ namespace SheetMetalDxfExporter
                 }
 
                 // Only a "0" group code inside the section starts an entity; the entity type name
-                // is on the next line.
-                if (!inEntities || !string.Equals(token, "0", StringComparison.Ordinal))
+                // is on the next line. Group codes stand on the even lines of the code/value pairs,
+                // so a value line reading "0", such as the default layer name, starts nothing.
+                if (!inEntities || i % 2 != 0 || !string.Equals(token, "0", StringComparison.Ordinal))
                 {
                     continue;
                 }
@@ -506,7 +507,7 @@ namespace SheetMetalDxfExporter
         {
             // The search starts after the "0" code and the type name, and stops at the next "0"
             // code. An entity with no code 8 yields an empty layer.
-            for (int i = entityStartIndex + 2; i < lines.Length - 1; i++)
+            for (int i = entityStartIndex + 2; i < lines.Length - 1; i += 2)
             {
                 string code = lines[i].Trim();
                 if (string.Equals(code, "0", StringComparison.Ordinal))
@@ -536,7 +537,7 @@ namespace SheetMetalDxfExporter
 
             // Reading stops at the next entity's "0" code. If a code repeats, the last parsable
             // value wins, and an unparsable value clears its flag.
-            for (int i = entityStartIndex + 2; i < lines.Length - 1; i++)
+            for (int i = entityStartIndex + 2; i < lines.Length - 1; i += 2)
             {
                 string code = lines[i].Trim();
                 if (string.Equals(code, "0", StringComparison.Ordinal))
@@ -585,7 +586,7 @@ namespace SheetMetalDxfExporter
             bool hasStart = false;
             bool hasEnd = false;
 
-            for (int i = entityStartIndex + 2; i < lines.Length - 1; i++)
+            for (int i = entityStartIndex + 2; i < lines.Length - 1; i += 2)
             {
                 string code = lines[i].Trim();
                 if (string.Equals(code, "0", StringComparison.Ordinal))

@@ -43,6 +43,15 @@ namespace Flat2Dxf.Tests
             Assert.Equal(1, result.Report.BendUpLineCount);
             Assert.Equal(1, result.Report.BendDownLineCount);
             Assert.False(DxfQualityInspector.Inspect(Path.Combine(TempFolder(), "missing.dxf")).Ok);
+
+            // On the default layer "0", with a zero-length line, a repeated line and an open arc
+            // whose radius is written as "10".
+            string layerZero = WriteDxf(TempFolder(), "z.dxf",
+                ("0", 0, 0, 100, 0), ("0", 100, 0, 100, 50), ("0", 100, 50, 0, 50), ("0", 0, 50, 0, 0), ("0", 0, 0, 100, 0), ("0", 5, 5, 5, 5));
+            File.WriteAllText(layerZero, File.ReadAllText(layerZero).Replace("0\nENDSEC\n0\nEOF", "0\nARC\n8\n0\n10\n50.0\n20\n20.0\n40\n10\n50\n0.0\n51\n180.0\n0\nENDSEC\n0\nEOF"));
+            var report = DxfQualityInspector.Inspect(layerZero).Report;
+            Assert.Equal((1, 1, 2), (report.ZeroLengthEntityCount, report.DuplicateEntityCount, report.OpenContourEndpointCount));
+            Assert.Empty(report.UnsupportedEntityTypes);
         }
 
         [Fact]
