@@ -659,7 +659,7 @@ namespace SheetMetalDxfExporter
             }
 
             // The fallback first places a plain top view. A palette "Flat Pattern" view, if one is
-            // produced, replaces it as the returned view.
+            // produced, replaces it as the returned view, and the top view is deleted.
             if (view == null)
             {
                 List<object> fallbackViews = new List<object>();
@@ -676,6 +676,12 @@ namespace SheetMetalDxfExporter
                     object paletteView = drawing.DropDrawingViewFromPalette2("Flat Pattern", x, y, 0d);
                     if (paletteView != null)
                     {
+                        if (view != null)
+                        {
+                            drawingModel.ClearSelection2(true);
+                            ((dynamic)view).SelectEntity(false);
+                            drawingModel.EditDelete();
+                        }
                         view = paletteView;
                     }
                 }

@@ -29,18 +29,19 @@ namespace SheetMetalDxfExporter.Services
                     sheetWidth * A3WidthMeters, sheetHeight * 0.24, baseScale));
             }
 
-            // Right and Left use the same centre and box, so when both are enabled they are placed
-            // at the same spot.
+            // Right and Left share the box beside the front view. When both are enabled, each takes
+            // one half of it, Right on the left and Left on the right.
+            bool bothSideViews = options.IncludeRightView && options.IncludeLeftView;
             if (options.IncludeRightView)
             {
-                slots.Add(CreateSlot("Right", "*Right", sheetWidth * 0.78, sheetHeight * 0.72,
-                    sheetWidth * 0.25, sheetHeight * 0.24, baseScale));
+                slots.Add(CreateSlot("Right", "*Right", sheetWidth * (bothSideViews ? 0.7175 : 0.78), sheetHeight * 0.72,
+                    sheetWidth * (bothSideViews ? 0.125 : 0.25), sheetHeight * 0.24, baseScale));
             }
 
             if (options.IncludeLeftView)
             {
-                slots.Add(CreateSlot("Left", "*Left", sheetWidth * 0.78, sheetHeight * 0.72,
-                    sheetWidth * 0.25, sheetHeight * 0.24, baseScale));
+                slots.Add(CreateSlot("Left", "*Left", sheetWidth * (bothSideViews ? 0.8425 : 0.78), sheetHeight * 0.72,
+                    sheetWidth * (bothSideViews ? 0.125 : 0.25), sheetHeight * 0.24, baseScale));
             }
 
             if (options.IncludeTopView)

@@ -285,7 +285,7 @@ namespace SheetMetalDxfExporter.Services
             if (trimmed.StartsWith("REVISION", StringComparison.OrdinalIgnoreCase))
             {
                 // Only the word REVISION is translated; the revision value after it stays.
-                return trimmed.Replace("REVISION", L("DrawingTbRevision", "REVISION"));
+                return L("DrawingTbRevision", "REVISION") + trimmed.Substring("REVISION".Length);
             }
 
             // Requires " OF " after position 0. Example: "SHEET 2 OF 5" becomes the localized

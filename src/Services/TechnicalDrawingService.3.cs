@@ -409,13 +409,14 @@ namespace SheetMetalDxfExporter.Services
                     try
                     {
                         object view = drawingDoc.CreateDrawViewFromModelView3(modelPath, candidate, slot.CenterX, slot.CenterY, 0.0);
-                        // A view is accepted only if it has a usable outline. Otherwise the next
-                        // name is tried and the rejected view is not deleted here.
+                        // A view is accepted only if it has a usable outline. Otherwise the
+                        // rejected view is deleted and the next name is tried.
                         if (view != null && HasUsableViewOutline(view))
                         {
                             Logger.WriteLine("Technical drawing: flat pattern view created from SolidWorks named model view '" + candidate + "'.");
                             return view;
                         }
+                        DeleteDrawingViewObject(drawingModel, view);
                     }
                     catch (Exception exName)
                     {

@@ -157,7 +157,7 @@ namespace SheetMetalDxfExporter.Services
                         if (fbView != null)
                         {
                             // The candidate configuration is applied to the new view before the
-                            // outline check. A view without a usable outline is dropped, and the
+                            // outline check. A view without a usable outline is deleted, and the
                             // loop moves on.
                             TrySetViewConfiguration(fbView, candidate);
                             if (HasUsableViewOutline(fbView))
@@ -165,6 +165,7 @@ namespace SheetMetalDxfExporter.Services
                                 Logger.WriteLine("Technical drawing: flat pattern view created from configuration fallback '" + candidate + "'.");
                                 return fbView;
                             }
+                            DeleteDrawingViewObject(drawingDoc as ModelDoc2, fbView);
                         }
                     }
                 }

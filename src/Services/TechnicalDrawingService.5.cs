@@ -886,11 +886,21 @@ namespace SheetMetalDxfExporter.Services
 
                 // This steps by single lines, not pairs, so a value line that happens to read "10"
                 // or "20" can also be taken as a code. This gives a quick estimate that does not
-                // depend on entity type.
+                // depend on entity type. Only the ENTITIES section is read, so the header's limits,
+                // insertion base and extents points are not taken for geometry.
+                bool inEntities = false;
                 for (int i = 0; i < lines.Length - 1; i++)
                 {
                     string code = lines[i].Trim();
                     string value = lines[i + 1].Trim();
+                    if ((code == "2" || code == "0") && (value == "ENTITIES" || value == "ENDSEC"))
+                    {
+                        inEntities = value == "ENTITIES";
+                    }
+                    if (!inEntities)
+                    {
+                        continue;
+                    }
                     if (code == "10" || code == "11")
                     {
                         double x;

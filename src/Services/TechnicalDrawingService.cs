@@ -206,7 +206,10 @@ namespace SheetMetalDxfExporter.Services
                 Rebuild(drawingDoc);
                 string outputBaseName = BuildOutputBaseName(modelPath, options);
                 bool dxfSlddrwExportSucceeded = true;
-                if (options.SaveSlddrw)
+                // The three-sheet path adds its labels, dimensions and notes to a saved file, so its
+                // PDF needs the SLDDRW saved even when none was asked for; that file is deleted after.
+                bool saveSlddrw = options.SaveSlddrw || (usePrivateFlatSheet && options.ExportPdf);
+                if (saveSlddrw)
                 {
                     result.SlddrwPath = GetAvailableOutputPath(Path.Combine(outputFolder, outputBaseName + ".slddrw"));
                     try
@@ -264,9 +267,14 @@ namespace SheetMetalDxfExporter.Services
                         result.PdfPath = string.Empty;
                     }
                 }
+                if (!options.SaveSlddrw && !string.IsNullOrWhiteSpace(result.SlddrwPath))
+                {
+                    TryDeleteFile(result.SlddrwPath);
+                    result.SlddrwPath = string.Empty;
+                }
                 // A failed PDF is only a warning, but a failed SLDDRW save marks the whole result
                 // as failed.
-                if (options.SaveSlddrw && !dxfSlddrwExportSucceeded)
+                if (saveSlddrw && !dxfSlddrwExportSucceeded)
                 {
                     result.Success = false;
                     result.Message = "Technical drawing created but SLDDRW save failed.";

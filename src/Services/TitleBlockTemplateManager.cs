@@ -119,10 +119,10 @@ namespace SheetMetalDxfExporter.Services
                     fields.DrawingTitle = sourceBaseName;
                 }
             }
-            // Copied again from settings, so a null settings object yields null customer and
-            // project even though FromSettings loaded settings from disk.
-            fields.CustomerName = settings == null ? null : settings.CustomerName;
-            fields.ProjectName = settings == null ? null : settings.ProjectName;
+            // Copied again from settings; a null settings object keeps what FromSettings loaded
+            // from disk.
+            fields.CustomerName = settings == null ? fields.CustomerName : settings.CustomerName;
+            fields.ProjectName = settings == null ? fields.ProjectName : settings.ProjectName;
             fields.DrawingDate = First(fields.DrawingDate, DateTime.Now.ToString("yyyy-MM-dd"));
             fields.DrawnBy = First(fields.DrawnBy, Environment.UserName);
             return fields;

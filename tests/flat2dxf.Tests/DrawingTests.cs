@@ -155,6 +155,26 @@ namespace Flat2Dxf.Tests
             Assert.Equal(new[] { "MISSING on Sheet1 was not found.", "OVERLAP on Sheet1 overlaps GOOD.", "OFFSHEET on Sheet1 extends beyond the sheet." },
                 result.Warnings.Select(w => w.Substring(w.IndexOf(" - ", StringComparison.Ordinal) + 3)));
             Assert.Contains("DRAWING CHECK REQUIRED: Automatic dimensions require manual verification\r\n- MISSING on Sheet1 was not found.", Texts(drawing.CurrentSheet));
+
+            // The first-sheet layout with both side views gives them boxes apart.
+            DrawingViewInfo[] sides = new DrawingViewLayoutService().CreateFirstSheetLayout(0.42, 0.297, new DrawingExportOptions { IncludeLeftView = true })
+                .Where(s => s.Name == "Right" || s.Name == "Left").ToArray();
+            Assert.True(Math.Abs(sides[0].CenterX - sides[1].CenterX) >= (sides[0].BoxWidth + sides[1].BoxWidth) / 2 - 1e-9);
+        }
+
+        [Fact]
+        public void APdfWithoutTheSlddrwStillGetsTheSheetMetalNotes()
+        {
+            StandInApp app = new StandInApp();
+            int errors = 0, warnings = 0;
+            var part = app.OpenDoc6(SideBracket, (int)swDocumentTypes_e.swDocPART, 0, "", ref errors, ref warnings);
+            string folder = DxfRulesTests.TempFolder();
+
+            DrawingResult result = new TechnicalDrawingService().CreateTechnicalDrawing(app, part, folder, new DrawingExportOptions { SaveSlddrw = false });
+
+            Assert.True(result.Success, result.Message);
+            Assert.Empty(Directory.GetFiles(folder, "*.slddrw"));
+            Assert.Contains("(SHEET METAL NOTES)", File.ReadAllText(result.PdfPath, Encoding.GetEncoding("iso-8859-1")));
         }
 
         [Fact]
@@ -177,6 +197,9 @@ namespace Flat2Dxf.Tests
             Assert.Contains("1. Material: not specified\r\n2. Thickness: not specified\r\n3. Finish: not specified", notes[1]);
             Assert.Contains("Release status: FOR REVIEW", notes[1]);
             Assert.Empty(result.Warnings);
+            // The import scale of the DXF comes from its entities, not from the header's extents.
+            File.WriteAllText(dxf, File.ReadAllText(dxf).Replace("9\n$INSUNITS", "9\n$EXTMAX\n10\n10000.0\n20\n10000.0\n9\n$INSUNITS"));
+            Assert.Equal(1.0, Call("EstimateDxfImportScale", dxf, 0.2, 0.1));
 
             // Under the view, unless that reaches the border area; the flat pattern's label goes above.
             foreach (var (y, flat, above) in new[] { (0.2, false, false), (0.07, false, true), (0.2, true, true) })
