@@ -91,12 +91,15 @@ namespace SheetMetalDxfExporter
  Uri pathUri = new Uri(Path.GetFullPath(path));
  // MakeRelativeUri escapes characters such as spaces as %20, so unescaping restores the real file
  // name.
- return Uri.UnescapeDataString(rootUri.MakeRelativeUri(pathUri).ToString()).Replace('/', Path.DirectorySeparatorChar);
+ Uri relativeUri = rootUri.MakeRelativeUri(pathUri);
+ string relative = Uri.UnescapeDataString(relativeUri.ToString());
+ // A file outside the root, on another drive or in a folder beside it, is stored under its bare name.
+ if (relativeUri.IsAbsoluteUri || relative.StartsWith("../", StringComparison.Ordinal)) return Path.GetFileName(path);
+ return relative.Replace('/', Path.DirectorySeparatorChar);
  }
  catch
  {
- // If the path cannot be made relative, for example on a different drive, the file is stored flat
- // under its bare name.
+ // If the path cannot be made relative, the file is stored flat under its bare name.
  return Path.GetFileName(path);
  }
  }

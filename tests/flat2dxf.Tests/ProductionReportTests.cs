@@ -152,6 +152,14 @@ namespace Flat2Dxf.Tests
             {
                 File.Move(standIn + ".off", standIn);
             }
+
+            // A DXF in a folder beside the job folder goes into the package under its bare name.
+            string beside = DxfRulesTests.WriteDxf(DxfRulesTests.TempFolder(), "c.dxf", ("CUT", 0, 0, 10, 0));
+            var outside = WorkPackageBuilder.Build(folder, new List<SheetMetalPartInfo> { new SheetMetalPartInfo { PartName = "C", Quantity = 1, DxfPath = beside } }, new ReportOptions(), new string[0], "");
+            using (ZipArchive zip = ZipFile.OpenRead(outside.ZipPath))
+            {
+                Assert.Contains("c.dxf", zip.Entries.Select(e => e.FullName));
+            }
         }
     }
 }
