@@ -152,8 +152,8 @@ namespace SheetMetalDxfExporter
         }
 
         /// <summary>
-        /// Moves a finished temp DXF into place and never overwrites. If the target already exists
-        /// it throws, so a file chosen by conflict resolution cannot be replaced without notice.
+        /// Moves a finished temp DXF into place. Conflict resolution has already chosen the target,
+        /// so a file still standing there is one the user chose to overwrite, and it is replaced.
         /// </summary>
         private static void MoveReplacing(string sourcePath, string targetPath)
         {
@@ -171,7 +171,7 @@ namespace SheetMetalDxfExporter
 
             if (File.Exists(targetPath))
             {
-                throw new IOException("Target DXF already exists after conflict resolution: " + targetPath);
+                File.Delete(targetPath);
             }
 
             File.Move(sourcePath, targetPath);
@@ -1310,8 +1310,8 @@ namespace SheetMetalDxfExporter
                         throw new InvalidOperationException("Notch processor did not insert any notch geometry.");
                     }
 
-                    // MoveReplacing refuses to overwrite. Conflict resolution in ExportAsync must
-                    // already have chosen a free target path.
+                    // MoveReplacing replaces a file at the target only because conflict resolution
+                    // in ExportAsync chose to overwrite it.
                     MoveReplacing(tempCleanDxf, dxfPath);
                     // The temp file now lives at the target path. Clearing the variable stops the
                     // finally block from deleting it.

@@ -728,7 +728,9 @@ namespace SheetMetalDxfExporter
 					if (System.Windows.Forms.TextRenderer.MeasureText(button.Text, test).Width > button.Width - 12)
 						size = 7.6f;
 				}
+				Font previous = button.Font;
 				button.Font = UiFont(size, FontStyle.Bold);
+				previous.Dispose();
 				button.Invalidate();
 			}
 		}

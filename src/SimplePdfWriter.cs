@@ -37,6 +37,7 @@ namespace SheetMetalDxfExporter
             using (var fs = new FileStream(path, FileMode.Create, FileAccess.Write))
             using (var writer = new StreamWriter(fs, Encoding.ASCII))
             {
+                writer.NewLine = "\n";
                 writer.WriteLine("%PDF-1.4");
                 var offsets = new List<long> { 0 };
                 for (int i = 0; i < objects.Count; i++)
@@ -54,7 +55,7 @@ namespace SheetMetalDxfExporter
                 writer.WriteLine("xref");
                 writer.WriteLine("0 " + (objects.Count + 1));
                 // Xref entries must be exactly 20 bytes, so the trailing space is required with
-                // the single-byte newline that WriteLine emits.
+                // the single-byte newline set on the writer above.
                 writer.WriteLine("0000000000 65535 f ");
                 for (int i = 1; i < offsets.Count; i++)
                     writer.WriteLine(offsets[i].ToString("0000000000") + " 00000 n ");
