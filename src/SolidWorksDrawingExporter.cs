@@ -676,12 +676,7 @@ namespace SheetMetalDxfExporter
                     object paletteView = drawing.DropDrawingViewFromPalette2("Flat Pattern", x, y, 0d);
                     if (paletteView != null)
                     {
-                        if (view != null)
-                        {
-                            drawingModel.ClearSelection2(true);
-                            ((dynamic)view).SelectEntity(false);
-                            drawingModel.EditDelete();
-                        }
+                        Services.TechnicalDrawingService.DeleteDrawingViewObject(drawingModel, view);
                         view = paletteView;
                     }
                 }

@@ -78,7 +78,7 @@ namespace SheetMetalDxfExporter.Services
             }
         }
 
-        private static void DeleteDrawingViewObject(ModelDoc2 drawingModel, dynamic view)
+        internal static void DeleteDrawingViewObject(ModelDoc2 drawingModel, dynamic view)
         {
             if (drawingModel == null || view == null)
                 return;
