@@ -1266,7 +1266,7 @@ namespace SheetMetalDxfExporter
                 // Opening a viewer after saving is turned off so batch export runs without any UI.
                 pdfData.ViewPdfAfterSaving = false;
                 pdfData.ExportAs3D = false;
-                pdfData.SheetsOption = 1;
+                pdfData.SheetsOption = (int)swExportDataSheetsToExport_e.swExportData_ExportCurrentSheet;
                 return exportData;
             }
             catch (Exception ex)

@@ -26,7 +26,7 @@ namespace SheetMetalDxfExporter.Services
             if (options.IncludeFrontView)
             {
                 slots.Add(CreateSlot("Front", "*Front", sheetWidth * 0.30, sheetHeight * 0.72,
-                    sheetWidth * A3WidthMeters, sheetHeight * 0.24, baseScale));
+                    sheetWidth * 0.42, sheetHeight * 0.24, baseScale));
             }
 
             // Right and Left share the box beside the front view. When both are enabled, each takes
@@ -62,7 +62,7 @@ namespace SheetMetalDxfExporter.Services
             if (options.IncludeFlatPatternView && !options.CreateSeparateFlatPatternSheet)
             {
                 slots.Add(CreateSlot("Flat Pattern", "Flat Pattern", sheetWidth * 0.66, sheetHeight * 0.30,
-                    sheetWidth * 0.34, sheetHeight * MaximumDefaultScale, baseScale, true));
+                    sheetWidth * 0.34, sheetHeight * 0.22, baseScale, true));
             }
 
             return slots;

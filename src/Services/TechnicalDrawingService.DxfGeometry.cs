@@ -205,7 +205,7 @@ namespace SheetMetalDxfExporter.Services
                         string text = FormatMm(entity.Radius * 2.0);
                         if (holeNotes.Add(text))
                         {
-                            InsertFlatPatternAutoNote(drawingModel, "Ø" + text, mapX(entity.Cx) + ViewLabelGapAbove, mapY(entity.Cy) + ViewLabelGapAbove, 0.0028);
+                            InsertFlatPatternAutoNote(drawingModel, "Ø" + text, mapX(entity.Cx) + 0.010, mapY(entity.Cy) + 0.010, 0.0028);
                         }
                         continue;
                     }
@@ -215,7 +215,7 @@ namespace SheetMetalDxfExporter.Services
                         string text = FormatMm(entity.Radius);
                         if (radiusNotes.Add(text))
                         {
-                            InsertFlatPatternAutoNote(drawingModel, "R" + text, mapX(entity.Cx) + ViewLabelGapAbove, mapY(entity.Cy) + ViewLabelGapAbove, 0.0028);
+                            InsertFlatPatternAutoNote(drawingModel, "R" + text, mapX(entity.Cx) + 0.010, mapY(entity.Cy) + 0.010, 0.0028);
                         }
                         continue;
                     }

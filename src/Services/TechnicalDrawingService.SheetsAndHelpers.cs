@@ -237,10 +237,9 @@ namespace SheetMetalDxfExporter.Services
                 dynamic sheet = drawingDoc.GetCurrentSheet();
                 double actualWidth = 0.0, actualHeight = 0.0;
                 sheet.GetSize(ref actualWidth, ref actualHeight);
-                // A size is taken only when both sides exceed MinViewLabelY; a failed call, a zero
-                // size or a tiny size keeps the A3 defaults, so callers always get usable
-                // dimensions.
-                if (actualWidth > MinViewLabelY && actualHeight > MinViewLabelY) { width = actualWidth; height = actualHeight; }
+                // A size is taken only when both sides exceed 0.05; a failed call, a zero size or
+                // a tiny size keeps the A3 defaults, so callers always get usable dimensions.
+                if (actualWidth > 0.05 && actualHeight > 0.05) { width = actualWidth; height = actualHeight; }
             }
             catch (Exception ex) { Logger.WriteLine("Technical drawing sheet size warning: " + ex.Message); }
         }

@@ -67,8 +67,8 @@ namespace SheetMetalDxfExporter.Services
                 double viewAspect = viewMax / viewMin;
 
                 // Relative aspect difference, e.g. DXF 3.0 against view 2.7 gives 0.3 / 3.0 = 0.1;
-                // the view passes when this is within FormedTopCenterX.
-                return Math.Abs(dxfAspect - viewAspect) / Math.Max(dxfAspect, 0.0001) <= FormedTopCenterX;
+                // the view passes when this is within 0.30.
+                return Math.Abs(dxfAspect - viewAspect) / Math.Max(dxfAspect, 0.0001) <= 0.30;
             }
             catch
             {
