@@ -330,8 +330,7 @@ namespace SheetMetalDxfExporter.Services
                     }
                 }
 
-                object extension = drawingModel.Extension;
-                dynamic modelExtension = extension;
+                dynamic modelExtension = drawingModel.Extension;
                 // Spacing is 0.008 m, which is 8 mm between arranged dimensions.
                 modelExtension.AlignDimensions(AlignDimensionAutoArrange, DimensionSpacingMeters);
                 // The selection is cleared afterwards so that the arranged dimensions do not carry

@@ -419,14 +419,13 @@ namespace SheetMetalDxfExporter.Services
             height = 0.297;
             try
             {
-                object sheetObj = drawingDoc.GetCurrentSheet();
-                double w = 0, h = 0;
-                dynamic sheet = sheetObj;
-                sheet.GetSize(ref w, ref h);
-                if (w > 0.05 && h > 0.05)
+                dynamic sheet = drawingDoc.GetCurrentSheet();
+                double actualWidth = 0, actualHeight = 0;
+                sheet.GetSize(ref actualWidth, ref actualHeight);
+                if (actualWidth > 0.05 && actualHeight > 0.05)
                 {
-                    width = w;
-                    height = h;
+                    width = actualWidth;
+                    height = actualHeight;
                 }
             }
             catch (Exception ex)

@@ -150,7 +150,7 @@ namespace SheetMetalDxfExporter.Services
                 {
                     // The close is best-effort; a failure here must not stop the fallback template
                     // from being tried.
-                    swApp.CloseDoc(((IModelDoc2)drawingModel).GetTitle());
+                    swApp.CloseDoc(drawingModel.GetTitle());
                 }
                 catch
                 {
@@ -173,7 +173,7 @@ namespace SheetMetalDxfExporter.Services
                 {
                     try
                     {
-                        swApp.CloseDoc(((IModelDoc2)drawingModel).GetTitle());
+                        swApp.CloseDoc(drawingModel.GetTitle());
                     }
                     catch
                     {
@@ -465,7 +465,7 @@ namespace SheetMetalDxfExporter.Services
 
             try
             {
-                string title = ((IModelDoc2)drawingModel).GetTitle();
+                string title = drawingModel.GetTitle();
                 if (string.IsNullOrWhiteSpace(title))
                 {
                     return false;
@@ -496,7 +496,7 @@ namespace SheetMetalDxfExporter.Services
         {
             try
             {
-                dynamic configMgr = ((IModelDoc2)modelDoc).ConfigurationManager;
+                dynamic configMgr = modelDoc.ConfigurationManager;
                 dynamic activeConfig = configMgr.ActiveConfiguration;
                 return activeConfig.Name as string;
             }

@@ -279,7 +279,7 @@ namespace SheetMetalDxfExporter.Services
                 dynamic dynamicView = view;
                 // The outline is taken as [minX, minY, maxX, maxY] in sheet coordinates.
                 // Dimensions are drawn around the whole view box, not around the scaled geometry.
-                double[] outline = ToDoubleArray((object)dynamicView.GetOutline());
+                double[] outline = ToDoubleArray(dynamicView.GetOutline());
                 if (outline == null || outline.Length < 4)
                 {
                     return;

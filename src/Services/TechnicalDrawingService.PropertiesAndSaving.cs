@@ -57,8 +57,7 @@ namespace SheetMetalDxfExporter.Services
 
             try
             {
-                var firstFeat = modelDoc.FirstFeature() as Feature;
-                Feature feat = firstFeat;
+                Feature feat = modelDoc.FirstFeature() as Feature;
                 // Top-level features are walked in tree order and sub-features are searched
                 // depth-first; the first positive thickness found wins.
                 while (feat != null)
@@ -83,8 +82,7 @@ namespace SheetMetalDxfExporter.Services
 
             try
             {
-                var subFeat = feature.GetFirstSubFeature() as Feature;
-                Feature sub = subFeat;
+                Feature sub = feature.GetFirstSubFeature() as Feature;
                 while (sub != null)
                 {
                     value = TryReadThicknessFromFeatureRecursive(sub, modelDoc);

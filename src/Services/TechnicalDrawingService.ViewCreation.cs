@@ -44,10 +44,9 @@ namespace SheetMetalDxfExporter.Services
         {
             try
             {
-                Array arr = drawingDoc.GetSheetNames() as Array;
-                if (arr == null) return false;
-                object enumerable = arr;
-                foreach (object item in (System.Collections.IEnumerable)enumerable)
+                Array sheetNames = drawingDoc.GetSheetNames() as Array;
+                if (sheetNames == null) return false;
+                foreach (object item in sheetNames)
                 {
                     string name = Convert.ToString(item, CultureInfo.InvariantCulture);
                     // Sheet names are matched case-insensitively, so "Sheet1" and "SHEET1" count
@@ -70,7 +69,7 @@ namespace SheetMetalDxfExporter.Services
                 if (sheet == null) return string.Empty;
 
                 string currentName = string.Empty;
-                try { currentName = ((ISheet)sheet).GetName(); } catch { }
+                try { currentName = sheet.GetName(); } catch { }
 
                 // Ordinal comparison here, unlike the case-insensitive lookup in SheetExists,
                 // means a change only in letter case still triggers SetName.
@@ -78,7 +77,7 @@ namespace SheetMetalDxfExporter.Services
 
                 try
                 {
-                    ((ISheet)sheet).SetName(sheetName);
+                    sheet.SetName(sheetName);
                 }
                 catch (Exception ex)
                 {
@@ -86,7 +85,7 @@ namespace SheetMetalDxfExporter.Services
                 }
 
                 string actualName = string.Empty;
-                try { actualName = ((ISheet)sheet).GetName(); } catch { }
+                try { actualName = sheet.GetName(); } catch { }
 
                 if (!string.Equals(actualName, sheetName, StringComparison.Ordinal))
                 {
@@ -312,9 +311,7 @@ namespace SheetMetalDxfExporter.Services
                 candidates,
                 slot);
 
-            if (fallbackView != null) return fallbackView;
-
-            return null;
+            return fallbackView;
         }
 
         private static bool IsAcceptedFlatPatternCandidate(DrawingDoc drawingDoc, ModelDoc2 drawingModel, string modelPath, object view, string solidWorksFlatDxfPath, string candidate)

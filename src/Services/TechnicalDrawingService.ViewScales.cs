@@ -54,7 +54,7 @@ namespace SheetMetalDxfExporter.Services
                 if (o == null || o.Length < 4) return;
                 double ocx = (o[0] + o[2]) / 2.0;
                 double ocy = (o[1] + o[3]) / 2.0;
-                double[] pos = ToDoubleArray((object)dv.Position);
+                double[] pos = ToDoubleArray(dv.Position);
                 if (pos == null || pos.Length < 2)
                 {
                     // Without a readable position, falls back to placing Position itself at the

@@ -221,9 +221,8 @@ namespace SheetMetalDxfExporter.Services
                         // second time.
                         if (usePrivateFlatSheet)
                         {
-                            ModelDoc2 unsavedDrawing = drawingDoc;
                             CloseDrawing(swApp, drawingDoc);
-                            ReleaseCom(unsavedDrawing);
+                            ReleaseCom(drawingDoc);
                             drawingDoc = null;
                             // Flushing COM after the close lets the reopen in post-processing
                             // start from a released document.
@@ -424,7 +423,7 @@ namespace SheetMetalDxfExporter.Services
                     {
                         AddIfViewExists(created, development);
                     }
-                    else if (drawingSketchPicture | dxfSketchFlatPattern)
+                    else if (drawingSketchPicture || dxfSketchFlatPattern)
                     {
                         DeactivateDrawingView(drawingDoc);
                         AddSheetMetalNotes(drawingModel, options, true, result);
