@@ -139,18 +139,18 @@ namespace SheetMetalDxfExporter.Services
                 outputFolder = Path.GetDirectoryName(modelPath);
             }
             Directory.CreateDirectory(outputFolder);
-            ModelDoc2 drawingDoc = null;
+            ModelDoc2 drawingModel = null;
             try
             {
                 Logger.WriteLine("Technical drawing: creating drawing for " + modelPath);
                 string template = ResolveDrawingTemplate(swApp, options, result);
-                drawingDoc = CreateDrawing(swApp, template, options, result);
-                if (drawingDoc == null)
+                drawingModel = CreateDrawing(swApp, template, options, result);
+                if (drawingModel == null)
                 {
                     return Fail(result, "Drawing document could not be created.");
                 }
-                DrawingDoc dd = drawingDoc as DrawingDoc;
-                if (dd == null)
+                DrawingDoc drawingDoc = drawingModel as DrawingDoc;
+                if (drawingDoc == null)
                 {
                     return Fail(result, "The selected template did not create a drawing document.");
                 }
@@ -163,29 +163,29 @@ namespace SheetMetalDxfExporter.Services
                     catch { }
                 }
                 TryPrepareModel(modelDoc, activeConfiguration, result);
-                ActivateDrawingDocument(swApp, drawingDoc, result);
+                ActivateDrawingDocument(swApp, drawingModel, result);
                 bool sheetMetal = _flatPattern.IsSheetMetal(modelDoc);
                 ApplySheetMetalReleaseValidation(modelDoc, options, sheetMetal, result);
-                ApplyMetadata(drawingDoc, modelDoc, options, modelPath, result);
+                ApplyMetadata(drawingModel, modelDoc, options, modelPath, result);
                 Logger.WriteLine("Technical drawing: sheet metal detected=" + sheetMetal + ", config='" + activeConfiguration + "'");
                 // The three-sheet layout is used only when a flat pattern is requested and the
                 // part is sheet metal. Otherwise standard views are placed and the flat view is
                 // optional.
-                bool usePrivateFlatSheet = options.IncludeFlatPatternView && sheetMetal;
+                bool useThreeSheetLayout = options.IncludeFlatPatternView && sheetMetal;
                 List<DrawingViewInfo> created;
-                if (usePrivateFlatSheet)
+                if (useThreeSheetLayout)
                 {
-                    created = AddSheetMetalThreeSheetViews(swApp, dd, drawingDoc, modelDoc, modelPath, activeConfiguration, options, result);
+                    created = AddSheetMetalThreeSheetViews(swApp, drawingDoc, drawingModel, modelDoc, modelPath, activeConfiguration, options, result);
                 }
                 else
                 {
-                    created = AddStandardViews(dd, drawingDoc, modelPath, activeConfiguration, options, result);
+                    created = AddStandardViews(drawingDoc, drawingModel, modelPath, activeConfiguration, options, result);
                     if (options.IncludeFlatPatternView)
                     {
                         // A null slot lets the flat pattern service place the view itself, for
                         // example on its own sheet.
                         DrawingViewInfo flatSlot = options.CreateSeparateFlatPatternSheet ? null : FindFlatSlot(created);
-                        DrawingViewInfo flat = _flatPattern.AddFlatPatternView(dd, drawingDoc, modelDoc, modelPath, activeConfiguration, options, result, flatSlot);
+                        DrawingViewInfo flat = _flatPattern.AddFlatPatternView(drawingDoc, drawingModel, modelDoc, modelPath, activeConfiguration, options, result, flatSlot);
                         if (flat != null && !created.Contains(flat))
                         {
                             created.Add(flat);
@@ -199,31 +199,31 @@ namespace SheetMetalDxfExporter.Services
                 // Dimensions are skipped on the three-sheet path because post-processing adds them
                 // per view after reopening. The warning is raised only when auto dimensions were
                 // asked for.
-                if (!usePrivateFlatSheet && !_dimensions.AddDimensions(drawingDoc, dd, created, options, result) && options.AddAutoDimensions)
+                if (!useThreeSheetLayout && !_dimensions.AddDimensions(drawingModel, drawingDoc, created, options, result) && options.AddAutoDimensions)
                 {
                     result.AddWarning("Automatic dimensions were not added. The drawing was still created.");
                 }
-                Rebuild(drawingDoc);
+                Rebuild(drawingModel);
                 string outputBaseName = BuildOutputBaseName(modelPath, options);
-                bool dxfSlddrwExportSucceeded = true;
+                bool slddrwSaved = true;
                 // The three-sheet path adds its labels, dimensions and notes to a saved file, so its
                 // PDF needs the SLDDRW saved even when none was asked for; that file is deleted after.
-                bool saveSlddrw = options.SaveSlddrw || (usePrivateFlatSheet && options.ExportPdf);
+                bool saveSlddrw = options.SaveSlddrw || (useThreeSheetLayout && options.ExportPdf);
                 if (saveSlddrw)
                 {
                     result.SlddrwPath = GetAvailableOutputPath(Path.Combine(outputFolder, outputBaseName + ".slddrw"));
                     try
                     {
-                        SaveNativeDrawing(drawingDoc, result.SlddrwPath);
+                        SaveNativeDrawing(drawingModel, result.SlddrwPath);
                         // The sheet-metal drawing is closed and released before the saved file is
                         // reopened for post-processing, so the same file is not open twice.
-                        // drawingDoc is set to null so the finally block does not close it a
+                        // drawingModel is set to null so the finally block does not close it a
                         // second time.
-                        if (usePrivateFlatSheet)
+                        if (useThreeSheetLayout)
                         {
-                            CloseDrawing(swApp, drawingDoc);
-                            ReleaseCom(drawingDoc);
-                            drawingDoc = null;
+                            CloseDrawing(swApp, drawingModel);
+                            ReleaseCom(drawingModel);
+                            drawingModel = null;
                             // Flushing COM after the close lets the reopen in post-processing
                             // start from a released document.
                             FlushComAfterClose();
@@ -232,7 +232,7 @@ namespace SheetMetalDxfExporter.Services
                     }
                     catch (Exception saveEx)
                     {
-                        dxfSlddrwExportSucceeded = false;
+                        slddrwSaved = false;
                         result.AddError("SLDDRW save failed: " + saveEx.Message);
                         Logger.WriteLine("Technical drawing SLDDRW save error: " + saveEx);
                         // The partly written file is deleted and the path cleared, so callers
@@ -248,14 +248,14 @@ namespace SheetMetalDxfExporter.Services
                     {
                         // For the three-sheet path the live document is already closed, so the PDF
                         // is made from the saved, post-processed file. If the save failed, the PDF
-                        // falls back to drawingDoc, which is still open in that case.
-                        if (usePrivateFlatSheet && !string.IsNullOrWhiteSpace(result.SlddrwPath) && File.Exists(result.SlddrwPath))
+                        // falls back to drawingModel, which is still open in that case.
+                        if (useThreeSheetLayout && !string.IsNullOrWhiteSpace(result.SlddrwPath) && File.Exists(result.SlddrwPath))
                         {
                             SaveDrawingFileAsPdf(swApp, result.SlddrwPath, result.PdfPath);
                         }
                         else
                         {
-                            SaveModelAs(swApp, drawingDoc, result.PdfPath);
+                            SaveModelAs(swApp, drawingModel, result.PdfPath);
                         }
                     }
                     catch (Exception pdfEx)
@@ -273,7 +273,7 @@ namespace SheetMetalDxfExporter.Services
                 }
                 // A failed PDF is only a warning, but a failed SLDDRW save marks the whole result
                 // as failed.
-                if (saveSlddrw && !dxfSlddrwExportSucceeded)
+                if (saveSlddrw && !slddrwSaved)
                 {
                     result.Success = false;
                     result.Message = "Technical drawing created but SLDDRW save failed.";
@@ -293,10 +293,10 @@ namespace SheetMetalDxfExporter.Services
             }
             finally
             {
-                // Runs on every exit path. By this point drawingDoc is null if it was already
+                // Runs on every exit path. By this point drawingModel is null if it was already
                 // closed after saving.
-                CloseDrawing(swApp, drawingDoc);
-                ReleaseCom(drawingDoc);
+                CloseDrawing(swApp, drawingModel);
+                ReleaseCom(drawingModel);
             }
         }
         /// <summary>
@@ -524,15 +524,15 @@ namespace SheetMetalDxfExporter.Services
         {
             if (string.Equals(sheetName, BendingSheetName, StringComparison.OrdinalIgnoreCase))
             {
-                DrawingViewInfo slot0 = CreateSlot(sheetName, "FLAT PATTERN REF", "Flat Pattern", Sheet1FlatReferenceCenterX, Sheet1FlatReferenceCenterY, Sheet1FlatReferenceBoxW, Sheet1FlatReferenceBoxH, options);
-                slot0.IsFlatPattern = true;
-                return slot0;
+                DrawingViewInfo slot = CreateSlot(sheetName, "FLAT PATTERN REF", "Flat Pattern", Sheet1FlatReferenceCenterX, Sheet1FlatReferenceCenterY, Sheet1FlatReferenceBoxW, Sheet1FlatReferenceBoxH, options);
+                slot.IsFlatPattern = true;
+                return slot;
             }
             if (string.Equals(sheetName, LowerSheetName, StringComparison.OrdinalIgnoreCase))
             {
-                DrawingViewInfo slot1 = CreateSlot(sheetName, "FLAT PATTERN REF", "Flat Pattern", Sheet2FlatReferenceCenterX, Sheet2FlatReferenceCenterY, Sheet2FlatReferenceBoxW, Sheet2FlatReferenceBoxH, options);
-                slot1.IsFlatPattern = true;
-                return slot1;
+                DrawingViewInfo slot = CreateSlot(sheetName, "FLAT PATTERN REF", "Flat Pattern", Sheet2FlatReferenceCenterX, Sheet2FlatReferenceCenterY, Sheet2FlatReferenceBoxW, Sheet2FlatReferenceBoxH, options);
+                slot.IsFlatPattern = true;
+                return slot;
             }
             return null;
         }
@@ -548,31 +548,31 @@ namespace SheetMetalDxfExporter.Services
             {
                 return;
             }
-            ModelDoc2 drawingDoc = null;
+            ModelDoc2 drawingModel = null;
             try
             {
                 int errors = 0;
                 int warnings = 0;
-                drawingDoc = swApp.OpenDoc6(drawingPath, (int)swDocumentTypes_e.swDocDRAWING, (int)swOpenDocOptions_e.swOpenDocOptions_Silent, string.Empty, ref errors, ref warnings);
-                if (drawingDoc == null)
+                drawingModel = swApp.OpenDoc6(drawingPath, (int)swDocumentTypes_e.swDocDRAWING, (int)swOpenDocOptions_e.swOpenDocOptions_Silent, string.Empty, ref errors, ref warnings);
+                if (drawingModel == null)
                 {
                     result?.AddWarning("Technical drawing post-process skipped; saved drawing could not be reopened. err=" + errors + " warn=" + warnings);
                     return;
                 }
-                DrawingDoc dd = drawingDoc as DrawingDoc;
-                if (dd == null)
+                DrawingDoc drawingDoc = drawingModel as DrawingDoc;
+                if (drawingDoc == null)
                 {
                     result?.AddWarning("Technical drawing post-process skipped; reopened document is not a drawing.");
                     return;
                 }
-                ActivateDrawingDocument(swApp, drawingDoc, result);
+                ActivateDrawingDocument(swApp, drawingModel, result);
                 Logger.WriteLine("Technical drawing post-process: reopened saved drawing " + drawingPath);
                 DrawingViewInfo left = CreateSlot(BendingSheetName, "LEFT VIEW", "*Left", BendLeftCenterX, BendLeftCenterY, BendLeftBoxW, BendLeftBoxH, options);
                 DrawingViewInfo right = CreateSlot(BendingSheetName, "RIGHT VIEW", "*Right", BendRightCenterX, BendRightCenterY, BendRightBoxW, BendRightBoxH, options);
                 DrawingViewInfo isometric = CreateSlot(BendingSheetName, "ISOMETRIC VIEW", "*Isometric", BendIsoCenterX, BendIsoCenterY, BendIsoBoxW, BendIsoBoxH, options);
                 // Views are matched on Sheet1 by position. The slot centres here must stay equal
                 // to the ones used in AddSheetMetalThreeSheetViews.
-                AssignViewsFromSheet(dd, BendingSheetName, left, right, isometric);
+                AssignViewsFromSheet(drawingDoc, BendingSheetName, left, right, isometric);
                 if (left.View != null || right.View != null || isometric.View != null)
                 {
                     // The left and right views share one scale label taken from the smaller
@@ -580,33 +580,33 @@ namespace SheetMetalDxfExporter.Services
                     // created.
                     double commonBendScale = SmallerPositiveScale(GetViewScale(left.View), GetViewScale(right.View));
                     double isoScaleKnown = GetViewScale(isometric.View);
-                    AddViewLabelAtSlot(dd, drawingDoc, left, StandardScaleLabel(commonBendScale), false, result);
-                    AddViewLabelAtSlot(dd, drawingDoc, right, StandardScaleLabel(commonBendScale), false, result);
-                    AddViewLabelAtSlot(dd, drawingDoc, isometric, StandardScaleLabel(isoScaleKnown), false, result);
-                    _dimensions.AddDimensionsForView(drawingDoc, dd, left, options, result);
-                    _dimensions.AddDimensionsForView(drawingDoc, dd, right, options, result);
-                    ActivateSheet(dd, BendingSheetName, null);
-                    DeactivateDrawingView(dd);
-                    AddSheetMetalNotes(drawingDoc, options, false, result);
+                    AddViewLabelAtSlot(drawingDoc, drawingModel, left, StandardScaleLabel(commonBendScale), false, result);
+                    AddViewLabelAtSlot(drawingDoc, drawingModel, right, StandardScaleLabel(commonBendScale), false, result);
+                    AddViewLabelAtSlot(drawingDoc, drawingModel, isometric, StandardScaleLabel(isoScaleKnown), false, result);
+                    _dimensions.AddDimensionsForView(drawingModel, drawingDoc, left, options, result);
+                    _dimensions.AddDimensionsForView(drawingModel, drawingDoc, right, options, result);
+                    ActivateSheet(drawingDoc, BendingSheetName, null);
+                    DeactivateDrawingView(drawingDoc);
+                    AddSheetMetalNotes(drawingModel, options, false, result);
                 }
                 DrawingViewInfo bottom = CreateSlot(LowerSheetName, "BOTTOM VIEW", "*Bottom", LowerCenterX, LowerCenterY, LowerBoxW, LowerBoxH, options);
-                AssignViewsFromSheet(dd, LowerSheetName, bottom);
+                AssignViewsFromSheet(drawingDoc, LowerSheetName, bottom);
                 if (bottom.View != null)
                 {
-                    AddViewLabelAtSlot(dd, drawingDoc, bottom, StandardScaleLabel(GetViewScale(bottom.View)), false, result);
-                    _dimensions.AddDimensionsForView(drawingDoc, dd, bottom, options, result);
+                    AddViewLabelAtSlot(drawingDoc, drawingModel, bottom, StandardScaleLabel(GetViewScale(bottom.View)), false, result);
+                    _dimensions.AddDimensionsForView(drawingModel, drawingDoc, bottom, options, result);
                 }
                 DrawingViewInfo development = CreateSlot(DevelopmentSheetName, "DEVELOPMENT VIEW", "Flat Pattern", DevelopmentCenterX, DevelopmentCenterY, DevelopmentBoxW, DevelopmentBoxH, options);
                 development.IsFlatPattern = true;
-                AssignViewsFromSheet(dd, DevelopmentSheetName, development);
+                AssignViewsFromSheet(drawingDoc, DevelopmentSheetName, development);
                 if (development.View != null)
                 {
-                    TryShowFlatPatternBendInformation(drawingDoc, development.View);
-                    AddViewLabelAtSlot(dd, drawingDoc, development, StandardScaleLabel(GetViewScale(development.View)), true, result);
-                    _dimensions.AddDimensionsForView(drawingDoc, dd, development, options, result);
-                    ActivateSheet(dd, DevelopmentSheetName, null);
-                    DeactivateDrawingView(dd);
-                    AddSheetMetalNotes(drawingDoc, options, true, result);
+                    TryShowFlatPatternBendInformation(drawingModel, development.View);
+                    AddViewLabelAtSlot(drawingDoc, drawingModel, development, StandardScaleLabel(GetViewScale(development.View)), true, result);
+                    _dimensions.AddDimensionsForView(drawingModel, drawingDoc, development, options, result);
+                    ActivateSheet(drawingDoc, DevelopmentSheetName, null);
+                    DeactivateDrawingView(drawingDoc);
+                    AddSheetMetalNotes(drawingModel, options, true, result);
                 }
                 else
                 {
@@ -614,14 +614,14 @@ namespace SheetMetalDxfExporter.Services
                 }
                 // Validation runs before the check note and the title block patch, so
                 // RequiresManualVerification already reflects every slot.
-                ValidateDrawingQuality(dd, options, result, left, right, isometric, bottom, development);
+                ValidateDrawingQuality(drawingDoc, options, result, left, right, isometric, bottom, development);
                 if (result != null && result.RequiresManualVerification)
                 {
-                    InsertDrawingCheckRequiredNote(dd, drawingDoc, result);
+                    InsertDrawingCheckRequiredNote(drawingDoc, drawingModel, result);
                 }
-                PatchTitleBlockAnnotations(dd, drawingDoc, options, result);
-                Rebuild(drawingDoc);
-                SaveOpenDrawing(drawingDoc, result);
+                PatchTitleBlockAnnotations(drawingDoc, drawingModel, options, result);
+                Rebuild(drawingModel);
+                SaveOpenDrawing(drawingModel, result);
             }
             catch (Exception ex)
             {
@@ -630,8 +630,8 @@ namespace SheetMetalDxfExporter.Services
             }
             finally
             {
-                CloseDrawing(swApp, drawingDoc);
-                ReleaseCom(drawingDoc);
+                CloseDrawing(swApp, drawingModel);
+                ReleaseCom(drawingModel);
             }
         }
         /// <summary>
