@@ -400,8 +400,8 @@ namespace SheetMetalDxfExporter.Services
             try
             {
                 dynamic viewObject = view as View ?? view;
-                string componentName = viewObject.GetName2();
-                if (!string.IsNullOrWhiteSpace(componentName))
+                string viewName = viewObject.GetName2();
+                if (!string.IsNullOrWhiteSpace(viewName))
                 {
                     double selectX = 0d;
                     double selectY = 0d;
@@ -421,7 +421,7 @@ namespace SheetMetalDxfExporter.Services
                     }
 
                     if (drawingModel.Extension.SelectByID2(
-                            componentName,
+                            viewName,
                             "DRAWINGVIEW",
                             selectX,
                             selectY,
@@ -466,10 +466,10 @@ namespace SheetMetalDxfExporter.Services
             try
             {
                 dynamic viewObject = view as View ?? view;
-                string componentName = viewObject.GetName2();
-                if (!string.IsNullOrWhiteSpace(componentName))
+                string viewName = viewObject.GetName2();
+                if (!string.IsNullOrWhiteSpace(viewName))
                 {
-                    drawingDoc.ActivateView(componentName);
+                    drawingDoc.ActivateView(viewName);
                 }
             }
             catch
@@ -508,8 +508,8 @@ namespace SheetMetalDxfExporter.Services
         {
             try
             {
-                dynamic document = view;
-                document.ShowSheetMetalBendNotes = true;
+                dynamic dynamicView = view;
+                dynamicView.ShowSheetMetalBendNotes = true;
             }
             catch
             {

@@ -74,8 +74,8 @@ namespace SheetMetalDxfExporter.Services
             DrawingViewInfo slot = requestedSlot;
             if (slot == null)
             {
-                GetSheetSize(drawingDoc, out double sw, out double sh);
-                slot = _layout.CreateFlatPatternSheetLayout(sw, sh, options);
+                GetSheetSize(drawingDoc, out double sheetWidth, out double sheetHeight);
+                slot = _layout.CreateFlatPatternSheetLayout(sheetWidth, sheetHeight, options);
             }
 
             // With a separate sheet requested, a successful sheet creation replaces the slot with
@@ -88,14 +88,14 @@ namespace SheetMetalDxfExporter.Services
                     result?.AddWarning("Flat pattern will be placed on the first sheet because a second sheet could not be created.");
                     if (slot == null)
                     {
-                        GetSheetSize(drawingDoc, out double first_sw, out double first_sh);
-                        slot = CreateFirstSheetFlatPatternFallback(first_sw, first_sh, options);
+                        GetSheetSize(drawingDoc, out double sheetWidth, out double sheetHeight);
+                        slot = CreateFirstSheetFlatPatternFallback(sheetWidth, sheetHeight, options);
                     }
                 }
                 else
                 {
-                    GetSheetSize(drawingDoc, out double sw, out double sh);
-                    slot = _layout.CreateFlatPatternSheetLayout(sw, sh, options);
+                    GetSheetSize(drawingDoc, out double sheetWidth, out double sheetHeight);
+                    slot = _layout.CreateFlatPatternSheetLayout(sheetWidth, sheetHeight, options);
                 }
             }
 

@@ -17,15 +17,15 @@ namespace SheetMetalDxfExporter.Services
         {
             try
             {
-                string cp = FirstNonEmpty(
+                string propertyMaterial = FirstNonEmpty(
                     ReadCustomProperty(modelDoc, "Material"),
                     ReadCustomProperty(modelDoc, "MATERIAL"),
                     ReadCustomProperty(modelDoc, "Malzeme"),
                     ReadCustomProperty(modelDoc, "MALZEME"));
                 // A property value counts only if the release-status resolver does not treat it as
                 // missing; otherwise the material assigned to the active configuration is read.
-                if (!SheetMetalReleaseStatusResolver.IsMissingProductionValue(cp))
-                    return cp;
+                if (!SheetMetalReleaseStatusResolver.IsMissingProductionValue(propertyMaterial))
+                    return propertyMaterial;
 
                 string cfg = GetActiveConfigurationName(modelDoc);
                 string material = string.Empty;

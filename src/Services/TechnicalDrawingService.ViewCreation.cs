@@ -139,15 +139,15 @@ namespace SheetMetalDxfExporter.Services
                 // path.
                 if (slot.IsFlatPattern) continue;
 
-                object vf = CreateStandardView(drawingDoc, modelPath, slot, result);
-                if (vf == null) continue;
-                slot.View = vf;
+                object view = CreateStandardView(drawingDoc, modelPath, slot, result);
+                if (view == null) continue;
+                slot.View = view;
                 // The configuration, then the scale, then a rebuild must come before fitting, so
                 // the fit uses the view's final size.
-                TrySetViewConfiguration(vf, configuration);
-                _layout.SetScale(vf, slot.Scale);
+                TrySetViewConfiguration(view, configuration);
+                _layout.SetScale(view, slot.Scale);
                 Rebuild(drawingModel);
-                _layout.FitViewToSlot(vf, slot);
+                _layout.FitViewToSlot(view, slot);
                 views.Add(slot);
             }
 

@@ -24,14 +24,14 @@ namespace SheetMetalDxfExporter.Services
                 // Measures at 1:1 so the outline size equals model size and the ratio below is the
                 // fit scale directly; the view's own scale is left at 1.0 afterwards.
                 dv.ScaleDecimal = 1.0;
-                double[] o = ToDoubleArray(dv.GetOutline());
-                if (o == null || o.Length < 4) return 0.0;
-                double w = Math.Abs(o[2] - o[0]);
-                double h = Math.Abs(o[3] - o[1]);
-                if (w <= 0.0 || h <= 0.0) return 0.0;
+                double[] outline = ToDoubleArray(dv.GetOutline());
+                if (outline == null || outline.Length < 4) return 0.0;
+                double width = Math.Abs(outline[2] - outline[0]);
+                double height = Math.Abs(outline[3] - outline[1]);
+                if (width <= 0.0 || height <= 0.0) return 0.0;
                 // Ratio of target frame size to the view's size at 1:1, limited by the tighter
                 // axis. Example: a 400x200 view in a 200x150 frame gives min(0.5, 0.75) = 0.5.
-                return Math.Min(targetWidth / w, targetHeight / h);
+                return Math.Min(targetWidth / width, targetHeight / height);
             }
             catch
             {
@@ -50,10 +50,10 @@ namespace SheetMetalDxfExporter.Services
                 dv.ScaleDecimal = scale;
 
                 // Outline is read after scaling because its size and centre change with the scale.
-                double[] o = ToDoubleArray(dv.GetOutline());
-                if (o == null || o.Length < 4) return;
-                double ocx = (o[0] + o[2]) / 2.0;
-                double ocy = (o[1] + o[3]) / 2.0;
+                double[] outline = ToDoubleArray(dv.GetOutline());
+                if (outline == null || outline.Length < 4) return;
+                double outlineCenterX = (outline[0] + outline[2]) / 2.0;
+                double outlineCenterY = (outline[1] + outline[3]) / 2.0;
                 double[] pos = ToDoubleArray(dv.Position);
                 if (pos == null || pos.Length < 2)
                 {
@@ -65,8 +65,8 @@ namespace SheetMetalDxfExporter.Services
 
                 // Shifts the position by the offset between outline centre and target centre,
                 // since Position need not be the outline centre.
-                pos[0] += (targetCenterX - ocx);
-                pos[1] += (targetCenterY - ocy);
+                pos[0] += (targetCenterX - outlineCenterX);
+                pos[1] += (targetCenterY - outlineCenterY);
                 dv.Position = pos;
             }
             catch (Exception ex)
