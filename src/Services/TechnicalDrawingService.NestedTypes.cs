@@ -3,8 +3,6 @@ using System.Runtime.InteropServices;
 using SheetMetalDxfExporter.Models;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
-using ModelDoc2 = SolidWorks.Interop.sldworks.ModelDoc2;
-using SheetMetalFeatureData = SolidWorks.Interop.sldworks.SheetMetalFeatureData;
 
 namespace SheetMetalDxfExporter.Services
 {

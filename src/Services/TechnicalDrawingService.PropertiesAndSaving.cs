@@ -1,9 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using SLDWORKS = SolidWorks.Interop.sldworks;
 using SwConst = SolidWorks.Interop.swconst;
 using SheetMetalDxfExporter.Models;
 using SolidWorks.Interop.sldworks;

@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO.Compression;
 using System.Linq;
-using System.Windows.Forms;
-using Microsoft.Win32;
 using SheetMetalDxfExporter.Models;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;

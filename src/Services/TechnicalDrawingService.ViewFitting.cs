@@ -1,4 +1,3 @@
-using Microsoft.CSharp.RuntimeBinder;
 using SolidWorks.Interop.swconst;
 using SolidWorks.Interop.sldworks;
 using System;

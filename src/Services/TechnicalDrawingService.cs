@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Security.Cryptography;
 using SheetMetalDxfExporter.Models;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
