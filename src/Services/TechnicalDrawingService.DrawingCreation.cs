@@ -43,15 +43,14 @@ namespace SheetMetalDxfExporter.Services
             try
             {
                 BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.SetProperty;
-                dynamic dynamicTarget = target;
 
                 // Late-bound InvokeMember sets the property by name, so a name the object lacks
                 // throws and is ignored instead of stopping the other attempts.
-                dynamicTarget.GetType().InvokeMember(
+                target.GetType().InvokeMember(
                     propertyName,
                     flags,
                     null,
-                    dynamicTarget,
+                    target,
                     new object[] { value });
             }
             catch
