@@ -23,10 +23,9 @@ namespace SheetMetalDxfExporter
         private const double A3WidthMeters = 0.42;
         private const double A3HeightMeters = 0.297;
         /// <summary>
-        /// The same value is passed both as the paper size and as the template code, so a custom
-        /// width and height in meters are used.
+        /// With this paper size a custom width and height in meters are used.
         /// </summary>
-        private const int UserDefinedPaper = 12;
+        private const int UserDefinedPaper = (int)swDwgPaperSizes_e.swDwgPapersUserDefined;
         public const string DefaultSheetFormatDirectory = @"C:\ProgramData\SOLIDWORKS\SOLIDWORKS 2022\lang\turkish\sheetformat";
 
         public sealed class Result
@@ -416,7 +415,7 @@ namespace SheetMetalDxfExporter
 
             try
             {
-                ((dynamic)drawing).SetupSheet5("Sheet1", UserDefinedPaper, UserDefinedPaper, 1d, 1d, true, templatePath, width, height, "Default", false);
+                ((dynamic)drawing).SetupSheet5("Sheet1", UserDefinedPaper, (int)swDwgTemplates_e.swDwgTemplateCustom, 1d, 1d, true, templatePath, width, height, "Default", false);
             }
             catch (Exception ex)
             {
@@ -558,8 +557,8 @@ namespace SheetMetalDxfExporter
                 }
 
                 // Without a sheet-format file, the new sheet is created with no template.
-                // Otherwise the user-defined code is passed so the format file is applied.
-                int templateIn = string.IsNullOrWhiteSpace(sheetFormatPath) ? (int)swDwgTemplates_e.swDwgTemplateNone : UserDefinedPaper;
+                // Otherwise the custom template code is passed so the format file is applied.
+                int templateIn = string.IsNullOrWhiteSpace(sheetFormatPath) ? (int)swDwgTemplates_e.swDwgTemplateNone : (int)swDwgTemplates_e.swDwgTemplateCustom;
                 bool created = ((dynamic)drawingDoc).NewSheet4(
                     "Flat Pattern",
                     UserDefinedPaper,

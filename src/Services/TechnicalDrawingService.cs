@@ -20,8 +20,8 @@ namespace SheetMetalDxfExporter.Services
         /// Both constants are 12, but each is passed to a different API argument. They must be
         /// changed separately.
         /// </summary>
-        private const int UserDefinedPaper = 12;
-        private const int CustomTemplate = 12;
+        private const int UserDefinedPaper = (int)swDwgPaperSizes_e.swDwgPapersUserDefined;
+        private const int CustomTemplate = (int)swDwgTemplates_e.swDwgTemplateCustom;
         private const string Flat2DxfA3SheetFormatPath = @"C:\ProgramData\SOLIDWORKS\SOLIDWORKS 2022\lang\turkish\sheetformat\flat2dxf\A3 Drawing Contoso Works.slddrt";
         private const string ProvenA3SheetFormatPath = @"C:\ProgramData\SOLIDWORKS\SOLIDWORKS 2022\lang\turkish\sheetformat\cyvivio template\A3 Drawing Contoso Works.slddrt";
         /// <summary>
