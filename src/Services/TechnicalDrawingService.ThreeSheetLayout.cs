@@ -322,9 +322,9 @@ namespace SheetMetalDxfExporter.Services
 
                 foreach (KeyValuePair<DrawingViewInfo, double[]> other in placed)
                 {
-                    double[] o = other.Value;
+                    double[] otherOutline = other.Value;
                     if (string.Equals(other.Key.SheetName, slot.SheetName, StringComparison.OrdinalIgnoreCase) &&
-                        outline[0] < o[2] && o[0] < outline[2] && outline[1] < o[3] && o[1] < outline[3])
+                        outline[0] < otherOutline[2] && otherOutline[0] < outline[2] && outline[1] < otherOutline[3] && otherOutline[1] < outline[3])
                     {
                         result.AddDrawingCheckWarning(name + " overlaps " + other.Key.Name + ".");
                     }

@@ -259,8 +259,8 @@ namespace SheetMetalDxfExporter.Services
                     // Dynamic dispatch is used so the call binds at run time to whatever the
                     // installed API exposes; a missing member surfaces as an exception and is
                     // caught.
-                    dynamic dd = drawingDoc;
-                    object view = dd.CreateFlatPatternViewFromModelView3(
+                    dynamic dynamicDrawing = drawingDoc;
+                    object view = dynamicDrawing.CreateFlatPatternViewFromModelView3(
                         modelPath,
                         candidate,
                         slot.CenterX,
@@ -286,8 +286,8 @@ namespace SheetMetalDxfExporter.Services
                 // three-flag call throws, returns null or is rejected.
                 try
                 {
-                    dynamic dd = drawingDoc;
-                    object view = dd.CreateFlatPatternViewFromModelView2(
+                    dynamic dynamicDrawing = drawingDoc;
+                    object view = dynamicDrawing.CreateFlatPatternViewFromModelView2(
                         modelPath,
                         candidate,
                         slot.CenterX,
@@ -353,8 +353,8 @@ namespace SheetMetalDxfExporter.Services
 
             try
             {
-                dynamic dd = drawingDoc;
-                bool ok = dd.ChangeRefConfigurationOfFlatPatternView(modelPath, configuration);
+                dynamic dynamicDrawing = drawingDoc;
+                bool ok = dynamicDrawing.ChangeRefConfigurationOfFlatPatternView(modelPath, configuration);
                 // A false return from the API means the reference was not changed, so no rebuild
                 // is done.
                 if (!ok) return false;
