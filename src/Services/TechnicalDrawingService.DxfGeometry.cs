@@ -722,8 +722,8 @@ namespace SheetMetalDxfExporter.Services
                 }
 
                 dynamic dynamicPicture = picture;
-                TryInvokeImportData(() => dynamicPicture.SetSize(width, height, true));
-                TryInvokeImportData(() => dynamicPicture.SetOrigin(originX, originY));
+                TryInvoke(() => dynamicPicture.SetSize(width, height, true));
+                TryInvoke(() => dynamicPicture.SetOrigin(originX, originY));
             }
             catch (Exception exception)
             {
@@ -744,7 +744,7 @@ namespace SheetMetalDxfExporter.Services
             return new string(value.Select(ch => invalid.Contains(ch) ? '_' : ch).ToArray());
         }
 
-        private static void TryInvokeImportData(Action action)
+        private static void TryInvoke(Action action)
         {
             try
             {

@@ -202,11 +202,11 @@ namespace SheetMetalDxfExporter.Services
 
                 // Each import setting is wrapped on its own. A setting that fails to apply doesn't
                 // stop the others or the insert.
-                TryInvokeImportData(delegate { dynData.set_LengthUnit("", 0); }); 
-                TryInvokeImportData(delegate { dynData.SetPosition("", 1, 0.0, 0.0); });
-                TryInvokeImportData(delegate { dynData.SetPaperSize("", 0, 0.0, 0.0); });
+                TryInvoke(delegate { dynData.set_LengthUnit("", 0); }); 
+                TryInvoke(delegate { dynData.SetPosition("", 1, 0.0, 0.0); });
+                TryInvoke(delegate { dynData.SetPaperSize("", 0, 0.0, 0.0); });
                 
-                TryInvokeImportData(delegate { dynData.set_ImportMethod("", 3); });
+                TryInvoke(delegate { dynData.set_ImportMethod("", 3); });
 
                 // The estimate is inverted before it is passed as the sheet scale. For example, an
                 // estimate of 0.5 gives 2.0. A non-positive estimate leaves the default sheet
@@ -214,8 +214,8 @@ namespace SheetMetalDxfExporter.Services
                 double scale = EstimateDxfImportScale(dxfPath, slot.BoxWidth, slot.BoxHeight);
                 if (scale > 0)
                 {
-                    double scaleMeters = 1.0 / scale; 
-                    TryInvokeImportData(delegate { dynData.SetSheetScale("", 1.0, scaleMeters); });
+                    double sheetScaleDenominator = 1.0 / scale; 
+                    TryInvoke(delegate { dynData.SetSheetScale("", 1.0, sheetScaleDenominator); });
                 }
 
                 // If the direct insert returns nothing, the DXF is redrawn as sketch geometry. If
