@@ -195,7 +195,7 @@ namespace SheetMetalDxfExporter.Services
             {
                 DxfQualityInspector.DxfQaReport dxf = DxfQualityInspector.Inspect(options.DxfPath).Report;
                 int bendLines = dxf.BendUpLineCount + dxf.BendDownLineCount + dxf.BendLineCount;
-                bool bendTable = !string.IsNullOrWhiteSpace(options.BendTableCsvPath) && File.Exists(options.BendTableCsvPath) &&
+                bool hasBendTable = !string.IsNullOrWhiteSpace(options.BendTableCsvPath) && File.Exists(options.BendTableCsvPath) &&
                                  !string.Equals(options.BendTableStatus, "NOT_AVAILABLE", StringComparison.OrdinalIgnoreCase);
                 lines.Add(material + " / " + thickness);
                 lines.Add(L("DrawingFlatPatternSize", "Flat pattern size") + ": " + L("DrawingSeeSuppliedDxf", "see dimensioned view and supplied 1:1 DXF"));
@@ -205,7 +205,7 @@ namespace SheetMetalDxfExporter.Services
                 lines.Add(L("DrawingBendLinesNote", "Bend lines are marking/reference only and shall not be cut."));
                 lines.Add(L("DrawingBendTable", "Bend table") + ": " + (bendLines <= 0
                     ? L("DrawingBendTableMissing", "not available; no bend lines were detected in production DXF")
-                    : (bendTable ? Path.GetFileName(options.BendTableCsvPath) + " - " : string.Empty) + bendLines.ToString(CultureInfo.InvariantCulture) + " " + L("DrawingBendLinesCount", "bend line(s)")));
+                    : (hasBendTable ? Path.GetFileName(options.BendTableCsvPath) + " - " : string.Empty) + bendLines.ToString(CultureInfo.InvariantCulture) + " " + L("DrawingBendLinesCount", "bend line(s)")));
                 if (bendLines > 0)
                 {
                     lines.Add(bendLines.ToString(CultureInfo.InvariantCulture) + " " + L("DrawingBendLinesDetected", "bend line(s) detected in DXF; verify UP/DOWN direction before manufacturing"));
