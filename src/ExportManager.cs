@@ -181,7 +181,7 @@ namespace SheetMetalDxfExporter
         /// Aktif montaj veya parçadaki sheet metal parçaları DXF olarak
         /// export eder; çizim, manifest ve raporları üretir.
         /// </summary>
-        public ExportResult ExportAsync(
+        public ExportResult Export(
             string targetFolder,
             IProgress<ProgressReport> progress,
             CancellationToken token)
@@ -1278,7 +1278,7 @@ namespace SheetMetalDxfExporter
                 (int)SheetMetalDxfOptions.Geometry |
                 (int)SheetMetalDxfOptions.BendLines;
 
-            // This condition must stay identical to useNotched in ExportAsync. The manifest's
+            // This condition must stay identical to useNotched in Export. The manifest's
             // ProductionDxfMode is computed from that copy, not from what actually happened here,
             // so a notch fallback is still reported as notched.
             if (_reportOptions.UseNotchedDxf() && _bendNotchShape != DxfBendNotchProcessor.NotchShape.None && _bendNotchWidthMm > 0 && _bendNotchDepthMm > 0)
@@ -1311,7 +1311,7 @@ namespace SheetMetalDxfExporter
                     }
 
                     // MoveReplacing replaces a file at the target only because conflict resolution
-                    // in ExportAsync chose to overwrite it.
+                    // in Export chose to overwrite it.
                     MoveReplacing(tempCleanDxf, dxfPath);
                     // The temp file now lives at the target path. Clearing the variable stops the
                     // finally block from deleting it.

@@ -274,7 +274,7 @@ namespace SheetMetalDxfExporter
             SetBusy(true);
             try
             {
-                ExportManager.ExportResult result = await Task.Run(() => manager.ExportAsync(job, progress, token));
+                ExportManager.ExportResult result = await Task.Run(() => manager.Export(job, progress, token));
                 if (IsDisposed) return;
                 _result = result;
                 _progress.Value = _progress.Maximum;

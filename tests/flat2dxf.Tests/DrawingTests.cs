@@ -20,7 +20,7 @@ namespace Flat2Dxf.Tests
 
         private static ExportManager.ExportResult ExportWithDrawings(StandInApp app, string job)
         {
-            return new ExportManager(app, 1.0, 1.0, "Triangle", new ReportOptions { GenerateDrw = true }).ExportAsync(job, null, CancellationToken.None);
+            return new ExportManager(app, 1.0, 1.0, "Triangle", new ReportOptions { GenerateDrw = true }).Export(job, null, CancellationToken.None);
         }
 
         /// <summary>A new stand-in drawing from the bundled template: one sheet "Sheet1" with its title block.</summary>

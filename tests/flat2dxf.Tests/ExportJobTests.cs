@@ -32,7 +32,7 @@ namespace Flat2Dxf.Tests
         private static ExportManager.ExportResult Export(StandInApp app, string jobFolder, IProgress<ProgressReport> progress, CancellationToken token)
         {
             return new ExportManager(app, 1.0, 1.0, "Triangle", new ReportOptions { GenerateImages = true, GenerateZip = true, GenerateDrw = false })
-                .ExportAsync(jobFolder, progress, token);
+                .Export(jobFolder, progress, token);
         }
 
         /// <summary>An assembly using one sheet-metal part in two configurations, in the stand-in's text format.</summary>

@@ -67,7 +67,7 @@ namespace Flat2Dxf.Tests
             var options = new ReportOptions { DxfOutputMode = settings.DxfOutputMode, GenerateImages = false, GenerateZip = false, GenerateDrw = false };
             string job = DxfRulesTests.TempFolder();
 
-            var result = new ExportManager(app, settings.BendNotchWidthMm, settings.BendNotchDepthMm, settings.BendNotchShape, options).ExportAsync(job, null, CancellationToken.None);
+            var result = new ExportManager(app, settings.BendNotchWidthMm, settings.BendNotchDepthMm, settings.BendNotchShape, options).Export(job, null, CancellationToken.None);
 
             Assert.Equal(0, result.FailureCount);
             var notchLines = Directory.GetFiles(job, "*.dxf", SearchOption.AllDirectories)

@@ -32,7 +32,7 @@ namespace Flat2Dxf.Tests
             app.OpenDoc6(HostTests.SampleAssembly, (int)swDocumentTypes_e.swDocASSEMBLY, (int)swOpenDocOptions_e.swOpenDocOptions_Silent, "", ref errors, ref warnings);
             var options = new ReportOptions { GenerateExcel = true, GenerateCsv = true, GeneratePdf = true, GenerateZip = true, ProjectName = "Frame" };
 
-            ExportManager.ExportResult result = new ExportManager(app, 1.0, 1.0, "Triangle", options).ExportAsync(DxfRulesTests.TempFolder(), null, CancellationToken.None);
+            ExportManager.ExportResult result = new ExportManager(app, 1.0, 1.0, "Triangle", options).Export(DxfRulesTests.TempFolder(), null, CancellationToken.None);
 
             using (var workbook = new XLWorkbook(result.BomPath))
             {
