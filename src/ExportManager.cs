@@ -354,7 +354,6 @@ namespace SheetMetalDxfExporter
                     // written.
                     bool useNotched = _reportOptions.UseNotchedDxf() && _bendNotchShape != DxfBendNotchProcessor.NotchShape.None && _bendNotchWidthMm > 0 && _bendNotchDepthMm > 0;
                     string productionDxfMode = useNotched ? "NOTCHED_REVIEW_REQUIRED" : "SOLIDWORKS_EXPORT_TO_DWG2";
-                    bool productionDxfModifiedByFlat2Dxf = useNotched;
                     List<string> referenceDxfFiles = new List<string>();
                     if (!string.IsNullOrWhiteSpace(info.SolidWorksFlatDxfPath) && File.Exists(info.SolidWorksFlatDxfPath))
                     {
@@ -436,7 +435,7 @@ namespace SheetMetalDxfExporter
                             BendTableCsvPath = bendTableCsvPath,
                             BendTableStatus = bendTableStatus,
                             ProductionDxfMode = productionDxfMode,
-                            ProductionDxfModifiedByFlat2Dxf = productionDxfModifiedByFlat2Dxf,
+                            ProductionDxfModifiedByFlat2Dxf = useNotched,
                             ReferenceDxfFiles = referenceDxfFiles,
                             QaStatus = dxfQuality.Ok ? "PASS" : "WARN",
                             GeneratedBy = Environment.UserName,
@@ -703,14 +702,13 @@ namespace SheetMetalDxfExporter
                 }
                 partModel.ForceRebuild3(false);
 
-                string outputFolder = targetFolder;
-                Directory.CreateDirectory(outputFolder);
+                Directory.CreateDirectory(targetFolder);
 
                 TechnicalDrawingService drawingService = new TechnicalDrawingService();
                 DrawingResult drawingResult = drawingService.CreateTechnicalDrawing(
                     _swApp,
                     partModel,
-                    outputFolder,
+                    targetFolder,
                     BuildDrawingOptions(info, releaseStatus, bendTableCsvPath, bendTableStatus));
 
                 info.DrawingPath = drawingResult.SlddrwPath;
@@ -877,7 +875,7 @@ namespace SheetMetalDxfExporter
             // Rows are keyed by file path plus configuration, ignoring case. Every further
             // instance of the same pair raises Quantity instead of adding a row, e.g. three
             // instances of a.sldprt in "Default" give one row with Quantity 3.
-            Dictionary<string, SheetMetalPartInfo> dict =
+            Dictionary<string, SheetMetalPartInfo> partsByKey =
                 new Dictionary<string, SheetMetalPartInfo>(StringComparer.OrdinalIgnoreCase);
 
             // GetComponents(false) returns components at every level, so parts inside
@@ -886,11 +884,9 @@ namespace SheetMetalDxfExporter
             if (rawComps == null) return new List<SheetMetalPartInfo>();
             object[] components = (object[])rawComps;
 
-            int idx = 0;
             foreach (Component2 comp in components)
             {
                 token.ThrowIfCancellationRequested();
-                idx++;
                 if (comp == null) continue;
                 if (comp.IsSuppressed()) continue;
                 // Hidden or suppressed components are not counted in quantities.
@@ -924,7 +920,7 @@ namespace SheetMetalDxfExporter
                 // The quantity check runs before IsSheetMetalPart, so the feature walk runs only
                 // once per unique part. Repeats of non-sheet-metal parts never reach that test and
                 // are also skipped, because no entry exists for them.
-                if (dict.TryGetValue(uniqueKey, out SheetMetalPartInfo existing))
+                if (partsByKey.TryGetValue(uniqueKey, out SheetMetalPartInfo existing))
                 {
                     existing.Quantity++;
                     continue;
@@ -957,14 +953,14 @@ namespace SheetMetalDxfExporter
                     info.ThicknessMm = providedThk;
                 }
 
-                dict[uniqueKey] = info;
+                partsByKey[uniqueKey] = info;
                 Report(progress, 0, 0, null, string.Format("   + {0}  ({1}, {2} mm)",
                        info.PartName, info.Material, info.ThicknessMm));
             }
 
             // Parts come out in the dictionary's enumeration order, which follows the order they
             // were added.
-            return dict.Values.ToList();
+            return partsByKey.Values.ToList();
         }
 
         private List<SheetMetalPartInfo> CollectActiveSheetMetalPart(ModelDoc2 partModel)
@@ -1029,8 +1025,8 @@ namespace SheetMetalDxfExporter
                 Feature f = (Feature)model.FirstFeature();
                 while (f != null)
                 {
-                    string t = f.GetTypeName2();
-                    if (t == "SheetMetal" || t == "SMBaseFlange" || t == "FlatPattern")
+                    string typeName = f.GetTypeName2();
+                    if (typeName == "SheetMetal" || typeName == "SMBaseFlange" || typeName == "FlatPattern")
                         return true;
                     f = (Feature)f.GetNextFeature();
                 }
@@ -1227,7 +1223,7 @@ namespace SheetMetalDxfExporter
             string openedDocumentKey = GetDocumentKey(partModel);
             // When the active document is a part, the part being exported can be that same
             // document. It must never be closed, because it is the user's working document.
-            bool existingProductionComponentDocument =
+            bool isHostDocument =
                 !string.IsNullOrWhiteSpace(hostDocumentKey) &&
                 string.Equals(openedDocumentKey, hostDocumentKey, StringComparison.OrdinalIgnoreCase);
             // The part document is closed after export unless it is the active host document
@@ -1235,7 +1231,7 @@ namespace SheetMetalDxfExporter
             // opened here, or when it was not open at the start of the run. A part that was
             // already open is kept only when a part, not an assembly, is the active document.
             bool closeProcessedDocumentAfterExport =
-                !existingProductionComponentDocument && (
+                !isHostDocument && (
                     closeComponentDocumentsAfterExport ||
                     justOpenedHere ||
                     !initiallyOpenDocuments.Contains(openedDocumentKey));
@@ -1273,8 +1269,8 @@ namespace SheetMetalDxfExporter
             }
 
             PartDoc partDoc = (PartDoc)partModel;
-            int clean = (int)SheetMetalDxfOptions.Geometry;
-            int bendReference =
+            int cleanOptions = (int)SheetMetalDxfOptions.Geometry;
+            int bendReferenceOptions =
                 (int)SheetMetalDxfOptions.Geometry |
                 (int)SheetMetalDxfOptions.BendLines;
 
@@ -1290,8 +1286,8 @@ namespace SheetMetalDxfExporter
                     // Two exports are made from the same flat pattern. One holds geometry only and
                     // receives the notches. The other adds bend lines, and the notch processor
                     // reads bend positions from it.
-                    ExportSheetMetalDxf(partDoc, info, tempCleanDxf, clean, "clean geometry", openErrors, openWarnings, activateErrors, dxfPath);
-                    ExportSheetMetalDxf(partDoc, info, tempBendReferenceDxf, bendReference, "bend reference", openErrors, openWarnings, activateErrors, dxfPath);
+                    ExportSheetMetalDxf(partDoc, info, tempCleanDxf, cleanOptions, "clean geometry", openErrors, openWarnings, activateErrors, dxfPath);
+                    ExportSheetMetalDxf(partDoc, info, tempBendReferenceDxf, bendReferenceOptions, "bend reference", openErrors, openWarnings, activateErrors, dxfPath);
                     // The bend-reference export is copied under "_preview" before the temp files
                     // are deleted. The drawing and the manifest list it as a reference file.
                     info.SolidWorksFlatDxfPath = TryCopySolidWorksFlatReferenceDxf(tempBendReferenceDxf, dxfPath);
@@ -1337,7 +1333,7 @@ namespace SheetMetalDxfExporter
                     // The fallback exports with bend lines included, the same options as the
                     // non-notched path. The result is therefore a standard SolidWorks DXF rather
                     // than a clean-geometry one.
-                    ExportSheetMetalDxf(partDoc, info, defaultFallbackDxf, bendReference, "SolidWorks default fallback", openErrors, openWarnings, activateErrors, dxfPath);
+                    ExportSheetMetalDxf(partDoc, info, defaultFallbackDxf, bendReferenceOptions, "SolidWorks default fallback", openErrors, openWarnings, activateErrors, dxfPath);
                     info.SolidWorksFlatDxfPath = TryCopySolidWorksFlatReferenceDxf(defaultFallbackDxf, dxfPath);
                     MoveReplacing(defaultFallbackDxf, dxfPath);
                     // The file has moved, so the variable is cleared to keep the finally block
@@ -1352,7 +1348,7 @@ namespace SheetMetalDxfExporter
                     "flat2dxf_sw_" + Guid.NewGuid().ToString("N") + ".dxf");
                 tempSwDxf = defaultDxf;
 
-                ExportSheetMetalDxf(partDoc, info, defaultDxf, bendReference, "SolidWorks default", openErrors, openWarnings, activateErrors, dxfPath);
+                ExportSheetMetalDxf(partDoc, info, defaultDxf, bendReferenceOptions, "SolidWorks default", openErrors, openWarnings, activateErrors, dxfPath);
                 info.SolidWorksFlatDxfPath = TryCopySolidWorksFlatReferenceDxf(defaultDxf, dxfPath);
 
                 MoveReplacing(defaultDxf, dxfPath);
@@ -1362,7 +1358,7 @@ namespace SheetMetalDxfExporter
                 Logger.WriteLine(string.Format(
                     "DXF SolidWorks default export: part={0}, sheetMetalOptions={1}, target={2}",
                     info.PartName,
-                    bendReference,
+                    bendReferenceOptions,
                     dxfPath));
             }
 
@@ -1586,11 +1582,10 @@ namespace SheetMetalDxfExporter
                 sb.AppendLine(EscapeCsv(p.DxfPath ?? string.Empty));
             }
 
-            string bomFinalPath = path;
             try
             {
-                File.WriteAllText(bomFinalPath, sb.ToString(), new UTF8Encoding(true));
-                return bomFinalPath;
+                File.WriteAllText(path, sb.ToString(), new UTF8Encoding(true));
+                return path;
             }
             catch (IOException ex)
             {
