@@ -357,8 +357,7 @@ namespace SheetMetalDxfExporter
                         // The layer is part of the signature, so identical lines on different
                         // layers are not reported as duplicates.
                         string signature = LineSignature(x1, y1, x2, y2, layer);
-                        bool added = duplicateGuard.Add(signature);
-                        if (!added)
+                        if (!duplicateGuard.Add(signature))
                         {
                             duplicateCount++;
                         }
@@ -623,12 +622,12 @@ namespace SheetMetalDxfExporter
 
             // Angles are read in degrees and converted to radians for Math.Cos and Math.Sin. For
             // example, centre (0,0), r=10, start 90 and end 180 give endpoints (0,10) and (-10,0).
-            double rs = startDeg * Math.PI / 180.0;
-            double re = endDeg * Math.PI / 180.0;
-            x1 = cx + r * Math.Cos(rs);
-            y1 = cy + r * Math.Sin(rs);
-            x2 = cx + r * Math.Cos(re);
-            y2 = cy + r * Math.Sin(re);
+            double startRad = startDeg * Math.PI / 180.0;
+            double endRad = endDeg * Math.PI / 180.0;
+            x1 = cx + r * Math.Cos(startRad);
+            y1 = cy + r * Math.Sin(startRad);
+            x2 = cx + r * Math.Cos(endRad);
+            y2 = cy + r * Math.Sin(endRad);
             return true;
         }
 
