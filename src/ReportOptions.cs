@@ -5,11 +5,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Text;
 using IOPath = System.IO.Path;
-using SDrawingImage = System.Drawing.Image;
-using SDrawingGraphics = System.Drawing.Graphics;
-using SDrawingBitmap = System.Drawing.Bitmap;
-using SDrawingColor = System.Drawing.Color;
-using SDrawingRect = System.Drawing.Rectangle;
 
 namespace SheetMetalDxfExporter
 {

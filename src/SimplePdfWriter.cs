@@ -6,10 +6,6 @@ using System.IO;
 using System.Text;
 using System.Collections.Generic;
 using System.Linq;
-using IOPath = System.IO.Path;
-using SDrawingImage = System.Drawing.Image;
-using SDrawingGraphics = System.Drawing.Graphics;
-using SDrawingBitmap = System.Drawing.Bitmap;
 
 namespace SheetMetalDxfExporter
 {

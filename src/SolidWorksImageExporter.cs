@@ -5,8 +5,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Runtime.InteropServices;
-using IOPath = System.IO.Path;
-using SwApp = SolidWorks.Interop.sldworks.SldWorks;
 using GdiRect = System.Drawing.Rectangle;
 using GdiColor = System.Drawing.Color;
 using SolidWorks.Interop.sldworks;
