@@ -199,7 +199,7 @@ namespace SheetMetalDxfExporter
             }
 
             int activeDocType = activeDoc.GetType();
-            string productionAssemblyTitle = activeDoc.GetTitle();
+            string hostDocumentTitle = activeDoc.GetTitle();
             string hostDocumentKey = GetDocumentKey(activeDoc);
             // From an assembly, every component part opened for export is closed afterwards, even
             // if it was open before the run.
@@ -346,7 +346,7 @@ namespace SheetMetalDxfExporter
 
                     // The production DXF is exported through the active part
                     // document via PartDoc.ExportToDWG2/swExportToDWG_ExportSheetMetal.
-                    ExportFlatPatternDxf(info, dxfPath, initiallyOpenDocuments, closeComponentDocumentsAfterExport, productionAssemblyTitle, hostDocumentKey);
+                    ExportFlatPatternDxf(info, dxfPath, initiallyOpenDocuments, closeComponentDocumentsAfterExport, hostDocumentTitle, hostDocumentKey);
                     SheetMetalStandardProfile standardProfile = SheetMetalStandardProfile.LoadOrDefault();
 
                     // This condition repeats the one in ExportFlatPatternDxf. It only labels the
