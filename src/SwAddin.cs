@@ -21,7 +21,7 @@ namespace SheetMetalDxfExporter
         private ISldWorks _swApp;
         private int _addinCookie;
         private ITaskpaneView _taskpaneView;
-        private TaskPaneUI _taskpaneHost;
+        private TaskPaneUI _taskpaneControl;
 
         [ComRegisterFunction]
         public static void RegisterFunction(Type t)
@@ -118,8 +118,8 @@ namespace SheetMetalDxfExporter
                         Marshal.ReleaseComObject(_taskpaneView);
                     _taskpaneView = null;
                 }
-                _taskpaneHost?.Dispose();
-                _taskpaneHost = null;
+                _taskpaneControl?.Dispose();
+                _taskpaneControl = null;
 
                 if (_swApp != null)
                 {
@@ -166,11 +166,11 @@ namespace SheetMetalDxfExporter
 
                 // The ProgId has to match the registration of TaskPaneUI, and the cast throws if
                 // the returned control has another type.
-                _taskpaneHost = (TaskPaneUI)_taskpaneView.AddControl("flat2dxf.TaskPaneUI", "");
-                if (_taskpaneHost == null)
+                _taskpaneControl = (TaskPaneUI)_taskpaneView.AddControl("flat2dxf.TaskPaneUI", "");
+                if (_taskpaneControl == null)
                     throw new InvalidOperationException("TaskPaneUI eklenemedi. ProgId kayıtlı mı? RegAsm /codebase çalıştırın.");
 
-                _taskpaneHost.Initialize(_swApp);
+                _taskpaneControl.Initialize(_swApp);
                 Logger.WriteLine("CreateTaskPane: UI initialize edildi.");
             }
             catch (Exception ex)
