@@ -26,23 +26,16 @@ namespace SheetMetalDxfExporter
         [ComRegisterFunction]
         public static void RegisterFunction(Type t)
         {
-            try
+            // The doubled braces print literal braces, so the key name is the GUID in the
+            // {xxxxxxxx-...} form SolidWorks expects.
+            string keyPath = string.Format(@"SOFTWARE\SolidWorks\Addins\{{{0}}}", t.GUID);
+            using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(keyPath))
             {
-                // The doubled braces print literal braces, so the key name is the GUID in the
-                // {xxxxxxxx-...} form SolidWorks expects.
-                string keyPath = string.Format(@"SOFTWARE\SolidWorks\Addins\{{{0}}}", t.GUID);
-                using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(keyPath))
-                {
-                    // The default value of 0 registers the add-in without loading it at SolidWorks
-                    // startup, so the user must enable it in the Add-ins dialog.
-                    rk.SetValue(null, 0, RegistryValueKind.DWord);
-                    rk.SetValue("Title", AddinTitle);
-                    rk.SetValue("Description", AddinDesc);
-                }
-            }
-            catch (Exception)
-            {
-                throw;
+                // The default value of 0 registers the add-in without loading it at SolidWorks
+                // startup, so the user must enable it in the Add-ins dialog.
+                rk.SetValue(null, 0, RegistryValueKind.DWord);
+                rk.SetValue("Title", AddinTitle);
+                rk.SetValue("Description", AddinDesc);
             }
         }
 
