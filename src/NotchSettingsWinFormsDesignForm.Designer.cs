@@ -384,8 +384,8 @@ namespace SheetMetalDxfExporter
 		{
 			button.FlatStyle = FlatStyle.Flat;
 			button.BackColor = selected ? System.Drawing.Color.FromArgb(30, 58, 95) : System.Drawing.Color.White;
-			button.ForeColor = selected ? System.Drawing.Color.White : System.Drawing.Color.FromArgb(15, 23, 42);
-			button.FlatAppearance.BorderColor = selected ? System.Drawing.Color.FromArgb(30, 58, 95) : System.Drawing.Color.FromArgb(147, 197, 253);
+			button.ForeColor = selected ? System.Drawing.Color.White : TextPrimary;
+			button.FlatAppearance.BorderColor = selected ? System.Drawing.Color.FromArgb(30, 58, 95) : BorderBlue;
 			button.FlatAppearance.BorderSize = selected ? 2 : 1;
 			button.Invalidate();
 		}
@@ -457,9 +457,9 @@ namespace SheetMetalDxfExporter
 			float notchRight = centerX + half;
 			float notchBottom = edgeY + notchDepthPx;
 
-			using (var boundaryPen = new Pen(Color.FromArgb(15, 23, 42), 3.8f))
-			using (var cutPen = new Pen(Color.FromArgb(15, 23, 42), 3.8f))
-			using (var bendPen = new Pen(Color.FromArgb(37, 99, 235), 3.0f) { DashPattern = new float[] { 5, 4 } })
+			using (var boundaryPen = new Pen(TextPrimary, 3.8f))
+			using (var cutPen = new Pen(TextPrimary, 3.8f))
+			using (var bendPen = new Pen(AccentBlue, 3.0f) { DashPattern = new float[] { 5, 4 } })
 			{
 				boundaryPen.StartCap = boundaryPen.EndCap = System.Drawing.Drawing2D.LineCap.Flat;
 				cutPen.StartCap = cutPen.EndCap = System.Drawing.Drawing2D.LineCap.Flat;
@@ -503,7 +503,7 @@ namespace SheetMetalDxfExporter
 
 		private static void DrawDimensions(System.Drawing.Graphics g, float centerX, float edgeY, float left, float right, float bottom, float widthMm, float depthMm)
 		{
-			Color widthColor = Color.FromArgb(37, 99, 235);
+			Color widthColor = AccentBlue;
 			Color depthColor = Color.FromArgb(34, 197, 94);
 			using (var widthPen = new Pen(widthColor, 1.8f))
 			using (var depthPen = new Pen(depthColor, 1.8f))
