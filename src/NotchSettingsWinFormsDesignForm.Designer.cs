@@ -451,7 +451,7 @@ namespace SheetMetalDxfExporter
 			float notchWidthPx = Map(widthMm, 0.1f, 10f, 34f, 136f);
 			float notchDepthPx = _shape == DxfBendNotchProcessor.NotchShape.None ? 82f : Map(depthMm, 0.1f, 10f, 26f, 92f);
 			float half = notchWidthPx / 2.0f;
-			float paperLeft = bounds.Left + 30;
+			float sheetLeft = bounds.Left + 30;
 			float sheetRight = bounds.Right - 30;
 			float notchLeft = centerX - half;
 			float notchRight = centerX + half;
@@ -466,13 +466,13 @@ namespace SheetMetalDxfExporter
 				cutPen.LineJoin = System.Drawing.Drawing2D.LineJoin.Miter;
 				if (_shape == DxfBendNotchProcessor.NotchShape.None)
 				{
-					g.DrawLine(boundaryPen, paperLeft, edgeY, sheetRight, edgeY);
+					g.DrawLine(boundaryPen, sheetLeft, edgeY, sheetRight, edgeY);
 					g.DrawLine(cutPen, centerX, edgeY, centerX, edgeY + 92);
 					notchBottom = edgeY + 92;
 				}
 				else
 				{
-					g.DrawLine(boundaryPen, paperLeft, edgeY, notchLeft, edgeY);
+					g.DrawLine(boundaryPen, sheetLeft, edgeY, notchLeft, edgeY);
 					g.DrawLine(boundaryPen, notchRight, edgeY, sheetRight, edgeY);
 					DrawNotch(g, cutPen, notchLeft, notchRight, centerX, edgeY, notchBottom);
 				}
@@ -567,7 +567,7 @@ namespace SheetMetalDxfExporter
 			using (Font f = UiFont(8.5f, FontStyle.Bold))
 			using (var fill = new SolidBrush(Color.White))
 			using (var border = new Pen(color, 1f))
-			using (var text_brush = new SolidBrush(color))
+			using (var textBrush = new SolidBrush(color))
 			{
 				System.Drawing.SizeF size = g.MeasureString(text, f);
 				float w = size.Width + 18;
@@ -579,7 +579,7 @@ namespace SheetMetalDxfExporter
 					g.FillPath(fill, path);
 					g.DrawPath(border, path);
 				}
-				g.DrawString(text, f, text_brush, left + 9, top + 4);
+				g.DrawString(text, f, textBrush, left + 9, top + 4);
 			}
 		}
 
