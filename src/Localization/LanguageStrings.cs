@@ -43,7 +43,7 @@ namespace SheetMetalDxfExporter.Localization
             // indexer, so an "en" table taken out of AllLanguages degrades to returning the key
             // rather than throwing. When the code is already "en", this repeats the miss from the
             // line above and costs only one more lookup.
-            if (AllLanguages.TryGetValue("en", out var en) && en.TryGetValue(key, out var e)) return e;
+            if (AllLanguages.TryGetValue("en", out var en) && en.TryGetValue(key, out var englishText)) return englishText;
             // Returning the key makes a gap visible on screen instead of throwing in the middle of
             // an export.
             return key;

@@ -40,7 +40,7 @@ namespace SheetMetalDxfExporter.Localization
             try
             {
                 // A missing preference in the settings is treated as "auto".
-                _userPreference = (AppSettings.Load().LanguagePreference) ?? "auto";
+                _userPreference = AppSettings.Load().LanguagePreference ?? "auto";
 
                 if (_userPreference == "auto")
                     _activeLanguage = DetectFromSolidWorks(swApp) ?? DefaultLanguage;
@@ -101,15 +101,15 @@ namespace SheetMetalDxfExporter.Localization
             try
             {
                 // Match the SolidWorks UI language name against known language names.
-                var sw = (swApp.GetCurrentLanguage() ?? "").ToLowerInvariant();
+                var languageName = (swApp.GetCurrentLanguage() ?? "").ToLowerInvariant();
 
                 // Order matters: the first match wins, and English is tested last so a name
                 // containing both another language and "english" picks the other language.
-                if (sw.Contains("turk") || sw.Contains("türk")) return "tr";
-                if (sw.Contains("german") || sw.Contains("deutsch")) return "de";
-                if (sw.Contains("spanish") || sw.Contains("español") || sw.Contains("espanol")) return "es";
-                if (sw.Contains("italian") || sw.Contains("italiano")) return "it";
-                if (sw.Contains("english") || sw.Contains("ingiliz") || sw.Contains("englisch")) return "en";
+                if (languageName.Contains("turk") || languageName.Contains("türk")) return "tr";
+                if (languageName.Contains("german") || languageName.Contains("deutsch")) return "de";
+                if (languageName.Contains("spanish") || languageName.Contains("español") || languageName.Contains("espanol")) return "es";
+                if (languageName.Contains("italian") || languageName.Contains("italiano")) return "it";
+                if (languageName.Contains("english") || languageName.Contains("ingiliz") || languageName.Contains("englisch")) return "en";
 
                 // Last resort: the OS UI culture.
                 var cultureCode = System.Threading.Thread.CurrentThread.CurrentUICulture?.TwoLetterISOLanguageName;
