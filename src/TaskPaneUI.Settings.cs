@@ -129,7 +129,7 @@ namespace SheetMetalDxfExporter
             _titleBlocks.ApplyToSettings((TitleBlockFields)_titleBlock.SelectedObject, s);
             s.Save();
             _template.Text = s.DrawingTemplatePath;
-            _page.SelectedItem = s.ReportOrientation;
+            _orientation.SelectedItem = s.ReportOrientation;
         }
     }
 }

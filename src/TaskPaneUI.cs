@@ -36,7 +36,7 @@ namespace SheetMetalDxfExporter
         private ISldWorks _swApp;
         private Panel _exportHolder, _settingsHolder;
         private TextBox _customer, _project, _note, _logo, _fileName, _root, _log;
-        private ComboBox _page;
+        private ComboBox _orientation;
         private CheckBox _images, _excel, _pdf, _csv, _zip, _drw, _autoOpen;
         private Label _notchSummary, _status;
         private ProgressBar _progress;
@@ -87,7 +87,7 @@ namespace SheetMetalDxfExporter
             _note = AddRow(page, "Note", new TextBox());
             _logo = new TextBox { ReadOnly = true };
             AddRow(page, "Logo", Pair(_logo, Btn(null, PickLogo, "…")), 30);
-            _page = AddRow(page, "Page", new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Items = { "Landscape", "Portrait" } });
+            _orientation = AddRow(page, "Page", new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Items = { "Landscape", "Portrait" } });
             _fileName = AddRow(page, "FileName", new TextBox());
             _images = Check("OutputImages");
             _excel = Check(null, "Excel");
@@ -132,7 +132,7 @@ namespace SheetMetalDxfExporter
             _project.Text = s.ProjectName;
             _note.Text = s.JobNotes;
             _logo.Text = s.LogoPath;
-            _page.SelectedItem = TitleBlockTemplateManager.NormalizeOrientation(s.ReportOrientation);
+            _orientation.SelectedItem = TitleBlockTemplateManager.NormalizeOrientation(s.ReportOrientation);
             _fileName.Text = s.FileNameTemplate ?? defaults.FileNameTemplate;
             _images.Checked = s.GenerateImages ?? defaults.GenerateImages;
             _excel.Checked = s.GenerateExcel ?? defaults.GenerateExcel;
@@ -155,7 +155,7 @@ namespace SheetMetalDxfExporter
             s.ProjectName = _project.Text;
             s.JobNotes = _note.Text;
             s.LogoPath = _logo.Text;
-            s.ReportOrientation = (string)_page.SelectedItem;
+            s.ReportOrientation = (string)_orientation.SelectedItem;
             s.FileNameTemplate = _fileName.Text;
             s.GenerateImages = _images.Checked;
             s.GenerateExcel = _excel.Checked;
