@@ -1772,7 +1772,7 @@ namespace SheetMetalDxfExporter
             return mm.ToString("0.###", CultureInfo.InvariantCulture) + "mm";
         }
 
-        private static string EscapeCsv(string s)
+        internal static string EscapeCsv(string s)
         {
             if (string.IsNullOrEmpty(s)) return string.Empty;
             // Quoting is needed only when the value contains ';', a quote, or a line break. ';' is

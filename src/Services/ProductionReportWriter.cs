@@ -204,7 +204,7 @@ namespace SheetMetalDxfExporter.Services
 
         /// <summary>
         /// UTF-8 with a byte-order mark, ';'-separated; the DXF, isometric and preview columns
-        /// hold the file paths. A value holding ';' or '"' is quoted.
+        /// hold the file paths. A value holding ';', '"' or a line break is quoted.
         /// </summary>
         private static void WriteCsv(string path, IList<SheetMetalPartInfo> parts)
         {
@@ -217,15 +217,9 @@ namespace SheetMetalDxfExporter.Services
                     p.PartName, p.Revision, p.Material, p.ThicknessMm.ToString("0.###", CultureInfo.InvariantCulture), p.Quantity.ToString(CultureInfo.InvariantCulture),
                     p.DxfPath, p.ImagePath, p.DxfPreviewPath, string.Empty, LocalizationManager.T("ApprovalPending"), string.Empty, p.QualityStatus,
                 };
-                csv.AppendLine(string.Join(";", values.Select(Quote)));
+                csv.AppendLine(string.Join(";", values.Select(ExportManager.EscapeCsv)));
             }
             File.WriteAllText(path, csv.ToString(), new UTF8Encoding(true));
-        }
-
-        private static string Quote(string value)
-        {
-            value = value ?? string.Empty;
-            return value.IndexOfAny(new[] { ';', '"', '\n' }) < 0 ? value : "\"" + value.Replace("\"", "\"\"") + "\"";
         }
 
         private static List<string> BuildPdfLines(IList<SheetMetalPartInfo> parts, ReportOptions options)
